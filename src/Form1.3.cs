@@ -255,21 +255,7 @@ namespace ObriDex
                     if (playback.Count == 0)
                         throw new InvalidOperationException("GIF pipeline has no playback frames.");
 
-                    using MagickImageCollection gif = new();
-                    foreach (FrameData frame in playback)
-                    {
-                        using Bitmap rendered = RenderFrame(frame, 4, -1, false);
-                        using MemoryStream pngStream = new();
-                        rendered.Save(pngStream, ImageFormat.Png);
-                        pngStream.Position = 0;
-                        MagickImage image = new(pngStream);
-                        image.AnimationDelay = (uint)Math.Max(2, (int)Math.Round(frame.Duration / 10.0));
-                        image.GifDisposeMethod = GifDisposeMethod.Background;
-                        gif.Add(image);
-                    }
-
-                    gif[0].AnimationIterations = 1;
-                    gif.Optimize();
+                    using MagickImageCollection gif = CreateGif(playback);
 
                     byte[] data = gif.ToByteArray(MagickFormat.Gif);
                     if (data.Length < 10)

@@ -276,7 +276,7 @@ namespace ObriDex
                 {
                     for (int slot = 1; slot <= 3; slot++)
                     {
-                        var json = await http.GetStringAsync("https://banners.example/admin-api/v1/gifstudio/banner?slot=" + slot);
+                        var json = await http.GetStringAsync((Environment.GetEnvironmentVariable("BELDEVEX_BANNER_SERVICE") ?? "https://banners.example") + "/admin-api/v1/gifstudio/banner?slot=" + slot);
                         using var doc = JsonDocument.Parse(json);
 
                         if (!doc.RootElement.TryGetProperty("banner", out var banner) ||
@@ -350,6 +350,8 @@ namespace ObriDex
             foreach (FrameData fd in frames) DisposeFrameResources(fd);
             base.OnFormClosing(e);
         }
+
+        private System.ComponentModel.IContainer components = null;
 
         protected override void Dispose(bool disposing)
         {
@@ -605,7 +607,7 @@ namespace ObriDex
 
             internal void ApplyClicked(object a, EventArgs b)
             {
-                owner.GenerateAnimation((effect.SelectedItem as LocalizedChoice)?.Value ?? "Fade In", (direction.SelectedItem as LocalizedChoice)?.Value ?? "Left", owner.selectedLayer, (int)speed.Value, (int)frameCount.Value, (int)repeatCount.Value, (float)endX.Value, (float)endY.Value, (float)amount.Value, (float)angle.Value, (float)radius.Value, (float)intensity.Value, (float)startScale.Value, (float)endScale.Value, (float)startValue.Value, (float)endValue.Value, secondaryColor.Text, easing.Text, editing); dialog.DialogResult = DialogResult.OK; dialog.Close();
+                owner.GenerateAnimation((effect.SelectedItem as LocalizedChoice)?.Value ?? "Fade In", (direction.SelectedItem as LocalizedChoice)?.Value ?? "Left", owner.selectedLayer, (int)speed.Value, (int)frameCount.Value, (int)repeatCount.Value, (float)endX.Value, (float)endY.Value, (float)amount.Value, (float)angle.Value, (float)radius.Value, (float)intensity.Value, (float)startScale.Value, (float)endScale.Value, (float)startValue.Value, (float)endValue.Value, secondaryColor.Text, (easing.SelectedItem as LocalizedChoice)?.Value ?? "Smooth", editing); dialog.DialogResult = DialogResult.OK; dialog.Close();
             }
 
             internal void CancelClicked(object a, EventArgs b)

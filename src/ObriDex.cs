@@ -95,7 +95,6 @@ namespace ObriDex
             var secondaryColor = new TextBox { Location = new Point(160, 400), Width = 110, Text = string.IsNullOrWhiteSpace(editing?.SecondaryColor) ? "#FFFFFF" : editing!.SecondaryColor };
             var chooseColor = B(T("Choose..."), 100);
             chooseColor.Location = new Point(290, 398);
-            chooseColor.Click += (_, __) => { using var cd = new ColorDialog(); try { cd.Color = ColorTranslator.FromHtml(secondaryColor.Text); } catch { } if (cd.ShowDialog(dialog) == DialogResult.OK) secondaryColor.Text = ColorTranslator.ToHtml(cd.Color); };
 
             var easingLabel = new Label { Text = T("Easing"), Location = new Point(24, 444), Size = new Size(120, 24), ForeColor = Color.White };
             var easing = new ComboBox { Location = new Point(160, 442), Width = 230, DropDownStyle = ComboBoxStyle.DropDownList };
@@ -107,98 +106,17 @@ namespace ObriDex
 
             var parameterHint = new Label { Location = new Point(24, 490), Size = new Size(486, 65), ForeColor = Color.Gray, AutoSize = false };
 
-            effect.SelectedIndexChanged += (_, __) => UpdateVisibility();
-            UpdateVisibility();
-
-            void UpdateVisibility()
-            {
-                string selectedCode = effect.SelectedItem is LocalizedChoice selectedChoice ? selectedChoice.Code : initialEffect;
-                bool directional = selectedCode == "Slide" || selectedCode == "Spin / Rotate";
-                directionLabel.Visible = direction.Visible = directional;
-                bool advanced = selectedCode is "Fade Out" or "Zoom" or "Zoom Out" or "Pan" or "Bounce" or "Pulse" or "Glow Pulse" or "Shake / Vibrate" or "Blur In / Blur Out" or "Color Pulse" or "Brightness / Contrast transition";
-                bool color = selectedCode is "Color Pulse" or "Glow Pulse";
-                endXLabel.Visible = endX.Visible = endYLabel.Visible = endY.Visible = selectedCode == "Pan";
-                amountLabel.Visible = amount.Visible = advanced;
-                angleLabel.Visible = angle.Visible = selectedCode is "Zoom" or "Zoom Out" or "Pulse" or "Glow Pulse";
-                radiusLabel.Visible = radius.Visible = selectedCode == "Bounce";
-                intensityLabel.Visible = intensity.Visible = selectedCode == "Shake / Vibrate";
-                startValueLabel.Visible = startValue.Visible = endValueLabel.Visible = endValue.Visible = selectedCode is "Color Pulse" or "Brightness / Contrast transition";
-                startScaleLabel.Visible = startScale.Visible = endScaleLabel.Visible = endScale.Visible = selectedCode == "Brightness / Contrast transition";
-                colorLabel.Visible = secondaryColor.Visible = chooseColor.Visible = color;
-                parameterHint.Text = T(selectedCode switch
-                {
-                    "Fade In" => "Creates a Fade In Fade Out pulse using Repeat and Frames. Best for models, presenter panels, and recurring reminders.",
-                    "Fade Out" => "Gradually transparent (Amount = opacity target).",
-                    "Pan" => "Moves between X/Y with eased motion.",
-                    "Bounce" => "Repeating vertical bounce.",
-                    "Shake / Vibrate" => "Rapid horizontal shake; use Intensity for strength.",
-                    "Blur In / Blur Out" => "Blur amount oscillates from Amount to 0.",
-                    "Color Pulse" => "Tints the layer between the start and effect color.",
-                    "Glow Pulse" => "Colored glow behind text/image, controlled by Angle as iteration count and Amount as peak opacity.",
-                    "Brightness / Contrast transition" => "Animates brightness and contrast.",
-                    "Path Movement" or "Swing" => "Layer travels a visible arc path using amount and angle/radius controls.",
-                    "Typewriter" => "Text appears character by character. Speed controls typing cadence.",
-                    "Marquee / Scroll" => "Text scrolls horizontally with adjustable amount.",
-                    "Wipe Reveal" => "Text or image is revealed by gradual width cropping.",
-                    "Float" => "Vertical floating up/down with Amount (px) / Radius.",
-                    "Spin / Rotate" => "Rotates the layer. Negative angle reverses direction.",
-                    "Zoom In" => "Scales from Amount (0.1–4) to 1.0.",
-                    "Zoom Out" => "Scales from Amount (0.1–4) down to 1.0 after the brief start.",
-                    "Crossfade" => "Alpha fades in then out.",
-                    "Drop Shadow" or "Text Reveal" or "Blink / Flash" or "Jitter" or "Hue Shift" or "Background Gradient Animation" => "Use Amount, Speed, Frames, Angle, Radius, and Easing for smooth transitions.",
-                    _ => ""
-                });
-            }
-
             var apply = B(T("Apply"), 100);
             apply.Location = new Point(300, 620);
             var cancel = B(T("Cancel"), 100);
             cancel.Location = new Point(410, 620);
 
-            void record()
-            {
-                string selectedCode = effect.SelectedItem is LocalizedChoice c ? c.Code : effects[0];
-                string dirCode = direction.SelectedItem is LocalizedChoice d ? d.Code : directions[0];
-                string easeCode = easing.SelectedItem is LocalizedChoice e ? e.Code : eases[1];
-                int frameAmount = (int)frameCount.Value;
-                int repeat = (int)repeatCount.Value;
-                int speedMs = Math.Max(10, (int)speed.Value);
-                frames[currentFrame].Layers[selectedLayer].Reveal = 0;
-
-                var record = editing ?? new AnimationRecord();
-                record.Effect = selectedCode; record.Direction = dirCode;
-                record.SpeedMs = speedMs; record.Duration = Math.Max(10, speedMs * Math.Max(1, frameAmount));
-                record.StartMs = 0; record.EndMs = record.Duration;
-                record.RepeatCount = repeat; record.FrameCount = frameAmount; record.Easing = easeCode;
-                record.EndX = Convert.ToSingle(endX.Value); record.EndY = Convert.ToSingle(endY.Value);
-                record.Amount = Convert.ToSingle(amount.Value); record.Angle = Convert.ToSingle(angle.Value);
-                record.Radius = Convert.ToSingle(radius.Value); record.Intensity = Convert.ToSingle(intensity.Value);
-                record.StartValue = Convert.ToSingle(startValue.Value); record.EndValue = Convert.ToSingle(endValue.Value);
-                record.StartScale = Convert.ToSingle(startScale.Value); record.EndScale = Convert.ToSingle(endScale.Value);
-                record.SecondaryColor = secondaryColor.Text.Trim();
-                record.Loop = repeat == 0 || record.Duration * repeat > 700000;
-
-                // The card owns the canonical state. Write it to the layer whenever the dialog applies so
-                // preview, export, effects, audio sync, and timeline display cannot diverge.
-                var layer = frames[currentFrame].Layers[selectedLayer];
-                layer.SpeedMs = record.SpeedMs;
-                layer.FrameCount = record.FrameCount;
-                layer.RepeatCount = record.RepeatCount;
-                layer.Loop = record.RepeatCount != 1;
-                layer.EndX = record.EndX;
-                layer.EndY = record.EndY;
-                layer.Amount = record.Amount;
-                layer.Angle = record.Angle;
-                layer.Radius = record.Radius;
-                layer.Intensity = record.Intensity;
-                layer.StartValue = record.StartValue;
-                layer.EndValue = record.EndValue;
-                layer.StartScale = record.StartScale;
-                layer.EndScale = record.EndScale;
-                layer.SecondaryColor = record.SecondaryColor;
-            }
-            apply.Click += (_, __) => { record(); Snapshot(); dialog.DialogResult = DialogResult.OK; dialog.Close(); };
-            cancel.Click += (_, __) => dialog.Close();
+            var context = new AnimationDialogContext { dialog = dialog, owner = this, editing = editing, effect = effect, directionLabel = directionLabel, direction = direction, speed = speed, frameCount = frameCount, repeatCount = repeatCount, endXLabel = endXLabel, endX = endX, endYLabel = endYLabel, endY = endY, amountLabel = amountLabel, amount = amount, angleLabel = angleLabel, angle = angle, radiusLabel = radiusLabel, radius = radius, intensityLabel = intensityLabel, intensity = intensity, startValueLabel = startValueLabel, startValue = startValue, endValueLabel = endValueLabel, endValue = endValue, startScaleLabel = startScaleLabel, startScale = startScale, endScaleLabel = endScaleLabel, endScale = endScale, colorLabel = colorLabel, secondaryColor = secondaryColor, chooseColor = chooseColor, easing = easing, parameterHint = parameterHint };
+            effect.SelectedIndexChanged += context.EffectChanged;
+            chooseColor.Click += context.ChooseColorClicked;
+            apply.Click += context.ApplyClicked;
+            cancel.Click += context.CancelClicked;
+            context.UpdateParameterControls();
 
             dialog.Controls.AddRange(new Control[] { effectLabel, effect, directionLabel, direction, speedLabel, speed, frameLabel, frameCount, repeatLabel, repeatCount, repeatHint, endXLabel, endX, endYLabel, endY, amountLabel, amount, angleLabel, angle, radiusLabel, radius, intensityLabel, intensity, startValueLabel, startValue, endValueLabel, endValue, startScaleLabel, startScale, endScaleLabel, endScale, colorLabel, secondaryColor, chooseColor, easingLabel, easing, parameterHint, apply, cancel });
             dialog.ShowDialog(this);
@@ -261,6 +179,13 @@ namespace ObriDex
             using var ms = new MemoryStream();
             bitmap.Save(ms, ImageFormat.Png);
             return ms.ToArray();
+        }
+
+        private Bitmap BitmapFromBase64(string base64)
+        {
+            using var ms = new MemoryStream(Convert.FromBase64String(base64));
+            using var img = Image.FromStream(ms);
+            return new Bitmap(img);
         }
 
         private Bitmap MagickToBitmap(MagickImage image)
@@ -490,6 +415,104 @@ namespace ObriDex
                 }
             }
             finally { g.Restore(previousRotation); }
+        }
+
+        /// <summary>
+        /// Draws a frame at CW x CH (preview: at previewScale), drawn `scale` times finer and then reduced.
+        /// </summary>
+        private Bitmap RenderFrame(FrameData frame, int scale, int skipLayer, bool preview)
+        {
+            float outputScale = preview ? (float)previewScale : 1f;
+            float drawScale = outputScale * Math.Max(1, scale);
+            int width = Math.Max(1, (int)Math.Round(CW * drawScale));
+            int height = Math.Max(1, (int)Math.Round(CH * drawScale));
+            var canvas = new Bitmap(width, height);
+            using (var g = Graphics.FromImage(canvas))
+            {
+                g.SmoothingMode = Drawing2D.SmoothingMode.HighQuality;
+                g.InterpolationMode = Drawing2D.InterpolationMode.HighQualityBicubic;
+                g.PixelOffsetMode = Drawing2D.PixelOffsetMode.HighQuality;
+                g.DrawImage(frame.BaseImage, new Rectangle(0, 0, width, height));
+
+                if (frame.AnimatedGradient)
+                {
+                    bool vertical = frame.GradientDirection == "Up" || frame.GradientDirection == "Down";
+                    float length = vertical ? height : width;
+                    float offset = length * 2 * frame.GradientProgress * (frame.GradientDirection == "Left" || frame.GradientDirection == "Up" ? -1 : 1);
+                    var start = vertical ? new PointF(0, offset) : new PointF(offset, 0);
+                    var end = vertical ? new PointF(0, offset + length) : new PointF(offset + length, 0);
+                    using var gradient = new Drawing2D.LinearGradientBrush(start, end, ColorTranslator.FromHtml(frame.GradientStartColor), ColorTranslator.FromHtml(frame.GradientEndColor)) { WrapMode = Drawing2D.WrapMode.TileFlipX };
+                    g.FillRectangle(gradient, 0, 0, width, height);
+                }
+
+                for (int i = 0; i < frame.Layers.Count; i++)
+                {
+                    if (i == skipLayer) continue;
+                    var l = frame.Layers[i];
+                    var b = LayerBounds(l);
+                    var dest = new RectangleF(b.X * drawScale, b.Y * drawScale, b.Width * drawScale, b.Height * drawScale);
+                    using var layerBitmap = RenderLayerBitmap(l, b, drawScale);
+                    if (layerBitmap == null) continue;
+                    using var effected = ApplyLayerPixelEffects(layerBitmap, l);
+                    var previousRotation = BeginLayerRotation(g, l, drawScale);
+                    try
+                    {
+                        DrawLayerShadow(g, effected, dest, l, drawScale);
+                        DrawLayerGlow(g, effected, dest, l, drawScale);
+                        DrawImageWithOpacity(g, effected, dest, l.Opacity);
+                    }
+                    finally { g.Restore(previousRotation); }
+                }
+            }
+
+            if (drawScale == outputScale) return canvas;
+            using (canvas)
+            {
+                var result = new Bitmap(Math.Max(1, (int)Math.Round(CW * outputScale)), Math.Max(1, (int)Math.Round(CH * outputScale)));
+                using var g = Graphics.FromImage(result);
+                using var wrap = new ImageAttributes();
+                wrap.SetWrapMode(Drawing2D.WrapMode.TileFlipXY);
+                g.InterpolationMode = Drawing2D.InterpolationMode.HighQualityBicubic;
+                g.PixelOffsetMode = Drawing2D.PixelOffsetMode.HighQuality;
+                g.DrawImage(canvas, new Rectangle(0, 0, result.Width, result.Height), 0, 0, width, height, GraphicsUnit.Pixel, wrap);
+                return result;
+            }
+        }
+
+        /// <summary>
+        /// One layer at its bounds times drawScale, with RevealProgress applied: a share of the text's characters, or of the image's width.
+        /// </summary>
+        private Bitmap RenderLayerBitmap(LayerData l, Rectangle b, float drawScale)
+        {
+            if (l.Type != "text" && string.IsNullOrWhiteSpace(l.SvgBase64) && string.IsNullOrWhiteSpace(l.ImageBase64)) return null;
+            var bitmap = new Bitmap(Math.Max(1, (int)Math.Round(b.Width * drawScale)), Math.Max(1, (int)Math.Round(b.Height * drawScale)));
+            using var g = Graphics.FromImage(bitmap);
+            float reveal = Math.Clamp(l.RevealProgress, 0f, 1f);
+            if (l.Type == "text")
+            {
+                string displayedText = reveal < 0.999f ? l.Text.Substring(0, (int)Math.Round(l.Text.Length * reveal)) : l.Text;
+                using var font = new Font(l.FontName, Math.Max(1, l.FontSize * drawScale), l.Bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
+                using var brush = new SolidBrush(ColorTranslator.FromHtml(l.Color));
+                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+                g.DrawString(displayedText, font, brush, 0, 0);
+                return bitmap;
+            }
+
+            if (reveal < 0.999f) g.SetClip(new RectangleF(0, 0, bitmap.Width * reveal, bitmap.Height));
+            g.InterpolationMode = Drawing2D.InterpolationMode.HighQualityBicubic;
+            if (!string.IsNullOrWhiteSpace(l.SvgBase64))
+            {
+                var settings = new MagickReadSettings { Format = MagickFormat.Svg, Width = (uint)bitmap.Width, Height = (uint)bitmap.Height };
+                using var vector = new MagickImage(Convert.FromBase64String(l.SvgBase64), settings);
+                using var rasterised = MagickToBitmap(vector);
+                g.DrawImage(rasterised, 0, 0, bitmap.Width, bitmap.Height);
+            }
+            else
+            {
+                l.CachedImage ??= BitmapFromBase64(l.ImageBase64);
+                g.DrawImage(l.CachedImage, 0, 0, bitmap.Width, bitmap.Height);
+            }
+            return bitmap;
         }
     }
 }

@@ -541,6 +541,14 @@ public partial class Form1 : Form
         }
     }
 
+    private void TogglePreview()
+    {
+        if (playing)
+            StopPreview();
+        else
+            StartPreview();
+    }
+
     private void StopPreview()
     {
         playing = false;
@@ -638,5 +646,145 @@ public partial class Form1 : Form
         {
             MessageBox.Show(T("Could not save project.") + "\n\n" + ex.Message, "BeldevexGIF Studio");
         }
+    }
+
+    private void OpenProject()
+    {
+        using OpenFileDialog dialog = new OpenFileDialog
+        {
+            Title = T("Open BeldevexGIF Project"),
+            Filter = T("BeldevexGIF Project") + "|*.vexagif"
+        };
+
+        if (dialog.ShowDialog(this) != DialogResult.OK)
+            return;
+
+        List<FrameData> loadedFrames = new List<FrameData>();
+        try
+        {
+            ProjectFile project = JsonSerializer.Deserialize<ProjectFile>(File.ReadAllText(dialog.FileName))
+                ?? throw new InvalidDataException("The file holds no project.");
+            Color background = ColorTranslator.FromHtml(project.Background);
+
+            foreach (ProjectFrame frame in project.Frames)
+            {
+                loadedFrames.Add(new FrameData
+                {
+                    BaseImage = BitmapFromBase64(frame.BasePngBase64),
+                    Layers = frame.Layers,
+                    Duration = frame.Duration
+                });
+            }
+
+            if (loadedFrames.Count == 0)
+                throw new InvalidDataException("The project has no frames.");
+
+            List<AnimationRecord> loadedAnimations = project.Animations.Select(animation => new AnimationRecord
+            {
+                Id = animation.Id,
+                Effect = animation.Effect,
+                Direction = animation.Direction,
+                TotalDuration = animation.TotalDuration,
+                SpeedMs = animation.SpeedMs,
+                RepeatCount = animation.RepeatCount,
+                FrameCount = animation.FrameCount,
+                EndX = animation.EndX,
+                EndY = animation.EndY,
+                Amount = animation.Amount,
+                Angle = animation.Angle,
+                Radius = animation.Radius,
+                Intensity = animation.Intensity,
+                StartScale = animation.StartScale,
+                EndScale = animation.EndScale,
+                StartValue = animation.StartValue,
+                EndValue = animation.EndValue,
+                SecondaryColor = animation.SecondaryColor,
+                Easing = animation.Easing,
+                Source = loadedFrames[animation.SourceFrameIndex],
+                SourceDuration = animation.SourceDuration,
+                LayerIndex = animation.LayerIndex,
+                AfterSource = animation.AfterSource,
+                Order = animation.Order,
+                LegendOrder = animation.LegendOrder
+            }).ToList();
+
+            StopPreview();
+            foreach (FrameData old in frames)
+                DisposeFrameResources(old);
+            frames.Clear();
+            frames.AddRange(loadedFrames);
+            animations.Clear();
+            animations.AddRange(loadedAnimations);
+            nextAnimationId = loadedAnimations.Select(a => a.Id).DefaultIfEmpty(0).Max() + 1;
+            canvasWidth = project.Width;
+            canvasHeight = project.Height;
+            backgroundColor = background;
+
+            foreach (FrameData source in loadedAnimations.Select(a => a.Source).Distinct().ToList())
+                RegenerateAnimationChain(source);
+
+            currentFrame = 0;
+            selectedLayer = -1;
+            SyncBannerSize();
+            ShowCurrentFrame();
+            RefreshFrames();
+            RefreshAnimationLegend();
+            FitPreview();
+            SetStatus($"Opened: {Path.GetFileName(dialog.FileName)} | {project.Frames.Count} source frame(s) | {animations.Count} animation(s)");
+        }
+        catch (Exception ex)
+        {
+            foreach (FrameData loaded in loadedFrames.Where(f => !frames.Contains(f)))
+                DisposeFrameResources(loaded);
+            MessageBox.Show(T("Could not open project.") + "\n\n" + ex.Message, "BeldevexGIF Studio");
+        }
+    }
+
+    private void ExportGif()
+    {
+        using SaveFileDialog dialog = new SaveFileDialog
+        {
+            Title = T("Export GIF"),
+            Filter = "GIF|*.gif",
+            DefaultExt = "gif"
+        };
+
+        if (dialog.ShowDialog(this) != DialogResult.OK)
+            return;
+
+        try
+        {
+            StopPreview();
+            List<FrameData> playback = GetAnimationPlaybackFrames();
+            using MagickImageCollection gif = CreateGif(playback);
+            gif.Write(dialog.FileName, MagickFormat.Gif);
+            SetStatus($"Exported: {Path.GetFileName(dialog.FileName)} | {playback.Count} frame(s)");
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(T("Could not export GIF.") + "\n\n" + ex.Message, "BeldevexGIF Studio");
+        }
+    }
+
+    /* The playback frames as one animated GIF at the banner size: each rendered 4x finer, then reduced,
+       with its own delay; the animation plays once and ends on the last frame. */
+    private MagickImageCollection CreateGif(List<FrameData> playback)
+    {
+        MagickImageCollection gif = new();
+        foreach (FrameData frame in playback)
+        {
+            using Bitmap rendered = RenderFrame(frame, 4, -1, false);
+            using MemoryStream pngStream = new();
+            rendered.Save(pngStream, ImageFormat.Png);
+            pngStream.Position = 0;
+            MagickImage image = new(pngStream);
+            image.AnimationDelay = (uint)Math.Max(2, (int)Math.Round(frame.Duration / 10.0));
+            image.GifDisposeMethod = GifDisposeMethod.Background;
+            gif.Add(image);
+        }
+
+        gif[0].AnimationIterations = 1;
+        gif.Optimize();
+        return gif;
     }
 }

@@ -679,34 +679,14 @@ public partial class Form1 : Form
             if (loadedFrames.Count == 0)
                 throw new InvalidDataException("The project has no frames.");
 
-            List<AnimationRecord> loadedAnimations = project.Animations.Select(animation => new AnimationRecord
+            // ProjectAnimation holds AnimationRecord's settings under the same names.
+            List<AnimationRecord> loadedAnimations = new List<AnimationRecord>();
+            foreach (ProjectAnimation animation in project.Animations)
             {
-                Id = animation.Id,
-                Effect = animation.Effect,
-                Direction = animation.Direction,
-                TotalDuration = animation.TotalDuration,
-                SpeedMs = animation.SpeedMs,
-                RepeatCount = animation.RepeatCount,
-                FrameCount = animation.FrameCount,
-                EndX = animation.EndX,
-                EndY = animation.EndY,
-                Amount = animation.Amount,
-                Angle = animation.Angle,
-                Radius = animation.Radius,
-                Intensity = animation.Intensity,
-                StartScale = animation.StartScale,
-                EndScale = animation.EndScale,
-                StartValue = animation.StartValue,
-                EndValue = animation.EndValue,
-                SecondaryColor = animation.SecondaryColor,
-                Easing = animation.Easing,
-                Source = loadedFrames[animation.SourceFrameIndex],
-                SourceDuration = animation.SourceDuration,
-                LayerIndex = animation.LayerIndex,
-                AfterSource = animation.AfterSource,
-                Order = animation.Order,
-                LegendOrder = animation.LegendOrder
-            }).ToList();
+                AnimationRecord record = JsonSerializer.Deserialize<AnimationRecord>(JsonSerializer.Serialize(animation));
+                record.Source = loadedFrames[animation.SourceFrameIndex];
+                loadedAnimations.Add(record);
+            }
 
             StopPreview();
             foreach (FrameData old in frames)

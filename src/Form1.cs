@@ -116,7 +116,7 @@ timer=new System.Windows.Forms.Timer();timer.Tick+=(s,e2)=>PreviewTick();
 Controls.Add(holder);Controls.Add(left);Controls.Add(gpanel);Controls.Add(bottom);Controls.Add(top);Controls.Add(statusStrip);top.BringToFront();statusStrip.BringToFront();
 }
 void BannerSizeChanged(){if(syncingBannerSize||bannerSize.SelectedIndex<0)return;
-if(bannerSize.SelectedIndex==12){using var d=new CustomSizeDialog(CW,CH);if(d.ShowDialog(this)!=DialogResult.OK)return;canvasWidth=d.WidthValue;canvasHeight=d.HeightValue;}
+if(bannerSize.SelectedIndex==12){using var d=new CustomSizeDialog(CW,CH);if(d.ShowDialog(this)!=DialogResult.OK){SyncBannerSize();return;}canvasWidth=d.WidthValue;canvasHeight=d.HeightValue;}
 else{int[] w={320,468,728,970,970,300,336,300,160,120,250,200};int[] h={50,60,90,90,250,250,280,600,600,600,250,200};canvasWidth=w[bannerSize.SelectedIndex];canvasHeight=h[bannerSize.SelectedIndex];}
 NewProject();}
 void SyncBannerSize(){int i=bannerSize.Items.IndexOf($"{CW} x {CH}");syncingBannerSize=true;bannerSize.SelectedIndex=i>=0&&i<12?i:12;syncingBannerSize=false;}

@@ -470,11 +470,9 @@ namespace ObriDex
             {
                 var result = new Bitmap(Math.Max(1, (int)Math.Round(CW * outputScale)), Math.Max(1, (int)Math.Round(CH * outputScale)));
                 using var g = Graphics.FromImage(result);
-                using var wrap = new ImageAttributes();
-                wrap.SetWrapMode(Drawing2D.WrapMode.TileFlipXY);
                 g.InterpolationMode = Drawing2D.InterpolationMode.HighQualityBicubic;
                 g.PixelOffsetMode = Drawing2D.PixelOffsetMode.HighQuality;
-                g.DrawImage(canvas, new Rectangle(0, 0, result.Width, result.Height), 0, 0, width, height, GraphicsUnit.Pixel, wrap);
+                g.DrawImage(canvas, new Rectangle(0, 0, result.Width, result.Height));
                 return result;
             }
         }

@@ -11,8 +11,8 @@ internal sealed class CustomSizeDialog : DarkDialog
     public CustomSizeDialog(int width, int height)
         : base(BeldevexLanguage.T("Custom Banner Size"), 300, 150)
     {
-        widthInput = Number(width, 1, 4000, 0, 20);
-        heightInput = Number(height, 1, 4000, 0, 56);
+        widthInput = Number(width, 1, 1000, 0, 20);
+        heightInput = Number(height, 1, 1000, 0, 56);
         Controls.AddRange(new Control[]
         {
             MakeLabel(BeldevexLanguage.T("Width"), 20), widthInput,

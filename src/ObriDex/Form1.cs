@@ -609,7 +609,7 @@ private void RunAutomatedRegressionTests()
         else
         {
             source = frames[currentFrame];
-            sourceDuration = source.Duration;
+            sourceDuration = animations.FirstOrDefault(a => a.Source == source)?.SourceDuration ?? source.Duration;
             requestedId = nextAnimationId++;
         }
 

@@ -74,6 +74,7 @@ public partial class Form1 : Form
             animations.Remove(animation);
         }
 
+        currentFrame = frames.IndexOf(frame);
         using Graphics graphics = Graphics.FromImage(frame.BaseImage);
         graphics.Clear(backgroundColor);
         foreach (LayerData layer in frame.Layers)
@@ -216,9 +217,12 @@ public partial class Form1 : Form
         foreach (AnimationRecord animation in animations.Where(a => a.Source == frame && a.LayerIndex > deletedLayer))
             animation.LayerIndex--;
 
+        RegenerateAnimationChain(frame);
+        currentFrame = frames.IndexOf(frame);
         selectedLayer = -1;
         InvalidateCurrentFrame();
         UpdatePreviewImage();
+        RefreshFrames();
         RefreshAnimationLegend();
         SetStatus(T("Selected layer deleted"));
     }
@@ -437,6 +441,7 @@ public partial class Form1 : Form
             layer.CachedImage?.Dispose();
             layer.CachedImage = null;
             layer.ImageBase64 = Convert.ToBase64String(ms.ToArray());
+            layer.SvgBase64 = "";
             InvalidateCurrentFrame();
             UpdatePreviewImage();
             SetStatus(T("Image replaced") + ": " + Path.GetFileName(picker.FileName));

@@ -55,7 +55,11 @@ internal static class Ui
                 }
                 finally
                 {
+                    Answering.ForEach(t => t.Dispose());
+                    Answering.Clear();
                     form.Close();
+                    TempFiles.ForEach(System.IO.File.Delete);
+                    TempFiles.Clear();
                 }
             }
             catch (Exception ex)
@@ -144,19 +148,24 @@ internal static class Ui
 
     public static void Press(this Form1 form, string buttonText) => form.Find<Button>(buttonText).PerformClick();
 
-    /// <summary>Answers the next dialog that opens over the window, from a timer that runs inside its modal loop.</summary>
-    public static void WhenDialog(Action<Form> answer)
+    private static readonly System.Collections.Generic.List<System.Windows.Forms.Timer> Answering = new();
+
+    /// <summary>Answers the next dialogs that open over the window, one answer per new dialog, from a timer that runs inside their modal loops.</summary>
+    public static void WhenDialog(params Action<Form>[] answers)
     {
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        var answered = new System.Collections.Generic.List<Form>();
         timer.Tick += (_, _) =>
         {
-            Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f is not Form1 && f.Visible);
+            Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f is not Form1 && f.Visible && !answered.Contains(f));
             if (dialog == null)
                 return;
-            timer.Stop();
-            timer.Dispose();
-            answer(dialog);
+            answered.Add(dialog);
+            if (answered.Count == answers.Length)
+                timer.Stop();
+            answers[answered.Count - 1](dialog);
         };
+        Answering.Add(timer);
         timer.Start();
     }
 
@@ -175,4 +184,125 @@ internal static class Ui
         dialog.Get<ColorDialog>("owner").Color = color;
         dialog.DialogResult = DialogResult.OK;
     }
+
+    /// <summary>The preview image's pixel at canvas point (x, y).</summary>
+    public static Color PreviewPixel(this Form1 form, double x, double y)
+    {
+        double scale = form.Get<double>("previewScale");
+        return ((Bitmap)form.Get<PictureBox>("preview").Image).GetPixel((int)(x * scale), (int)(y * scale));
+    }
+
+    public static string Status(this Form1 form) => form.Get<ToolStripStatusLabel>("status").Text;
+
+    private static readonly System.Collections.Generic.List<string> TempFiles = new();
+
+    /// <summary>A new path in the temp folder; WithForm deletes the file after its body.</summary>
+    public static string TempPath(string extension)
+    {
+        string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"obridex-{Guid.NewGuid():N}{extension}");
+        TempFiles.Add(path);
+        return path;
+    }
+
+    /// <summary>A PNG of one colour in the temp folder.</summary>
+    public static string Png(Color color, int width = 40, int height = 20)
+    {
+        string path = TempPath(".png");
+        using var bitmap = new Bitmap(width, height);
+        using (var g = Graphics.FromImage(bitmap))
+            g.Clear(color);
+        bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+        return path;
+    }
+
+    /// <summary>A 20 x 10 blue SVG in the temp folder.</summary>
+    public static string Svg()
+    {
+        string path = TempPath(".svg");
+        System.IO.File.WriteAllText(path, "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"20\" height=\"10\"><rect width=\"20\" height=\"10\" fill=\"#0000FF\"/></svg>");
+        return path;
+    }
+
+    /// <summary>Runs open, answering first the dialogs before and then a message box, and returns the message box's text.</summary>
+    public static string MessageBoxText(Action open, params Action<Form>[] before)
+    {
+        string text = null;
+        WhenDialog(before.Append(box => { text = MessageText(box); box.Close(); }).ToArray());
+        open();
+        return text;
+    }
+
+    public static void ClickItem(this ToolStrip menu, string text) => menu.Items.Cast<ToolStripItem>().Single(i => i.Text == text).PerformClick();
+
+    /// <summary>Chooses "Custom Size..." in the BANNER SIZE box and answers CustomSizeDialog with width x height.</summary>
+    public static void ChooseCustomSize(this Form1 form, int width, int height)
+    {
+        WhenDialog(d =>
+        {
+            var n = d.Controls.OfType<NumericUpDown>().ToArray();
+            (n[0].Value, n[1].Value) = (width, height);
+            ((Button)d.AcceptButton).PerformClick();
+        });
+        form.Get<ComboBox>("bannerSize").SelectedItem = BeldevexLanguage.T("Custom Size...");
+    }
+
+    /// <summary>Add Image: chooses the file, then places it with ImagePlacementDialog.</summary>
+    public static void AddImage(this Form1 form, string path, int x, int y, int width, int height)
+    {
+        WhenDialog(d => ChooseFile(d, path), d =>
+        {
+            var n = d.Controls.OfType<NumericUpDown>().ToArray();
+            (n[0].Value, n[1].Value, n[2].Value, n[3].Value) = (x, y, width, height);
+            ((Button)d.AcceptButton).PerformClick();
+        });
+        form.Press(BeldevexLanguage.T("Add Image"));
+    }
+
+    public static void AnswerText(Form dialog, string text, decimal x, decimal y, decimal size = 22, bool bold = false)
+    {
+        dialog.Get<TextBox>("textInput").Text = text;
+        dialog.Get<NumericUpDown>("xInput").Value = x;
+        dialog.Get<NumericUpDown>("yInput").Value = y;
+        dialog.Get<NumericUpDown>("sizeInput").Value = size;
+        dialog.Get<CheckBox>("boldInput").Checked = bold;
+        ((Button)dialog.AcceptButton).PerformClick();
+    }
+
+    public static void AddText(this Form1 form, string text, decimal x, decimal y)
+    {
+        WhenDialog(d => AnswerText(d, text, x, y));
+        form.Press(BeldevexLanguage.T("Add Text"));
+    }
+
+    /// <summary>Answers the Animation Effects dialog: the effect (by its stored value) and frame count, then Apply.</summary>
+    public static void AnswerEffect(Form dialog, string effect, int frames, Action<Form> more = null)
+    {
+        Pick(dialog.Controls.OfType<ComboBox>().First(), effect);
+        dialog.Controls.OfType<NumericUpDown>().ElementAt(1).Value = frames;
+        more?.Invoke(dialog);
+        dialog.Find<Button>(BeldevexLanguage.T("Apply")).PerformClick();
+    }
+
+    public static void Pick(ComboBox box, string value) =>
+        box.SelectedItem = box.Items.Cast<object>().First(item => item.Get<string>("Value") == value);
+
+    public static void Animate(this Form1 form, string effect, int frames)
+    {
+        WhenDialog(d => AnswerEffect(d, effect, frames));
+        form.Press(BeldevexLanguage.T("Animation Effects"));
+    }
+
+    public static IList Generated(this object animation) => animation.Get<IList>("Generated");
+
+    /// <summary>The menu that a button's Click handler shows (the ContextMenuStrip its handler holds).</summary>
+    public static ContextMenuStrip ClickMenu(Control button)
+    {
+        object key = typeof(Control).GetField("ClickEvent", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        Delegate handler = button.Get<System.ComponentModel.EventHandlerList>("Events")[key];
+        object closure = handler.GetInvocationList().Single().Target;
+        return closure.GetType().GetFields().Select(f => f.GetValue(closure)).OfType<ContextMenuStrip>().Single();
+    }
+
+    public static void Mouse(this PictureBox preview, string what, double scale, double x, double y) =>
+        preview.Call("OnMouse" + what, new MouseEventArgs(MouseButtons.Left, 1, (int)Math.Round(x * scale), (int)Math.Round(y * scale), 0));
 }

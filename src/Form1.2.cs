@@ -355,6 +355,7 @@ namespace ObriDex
                 return;
             }
 
+            StopPreview();
             AnimationRecord other = ordered[targetIndex];
             int temp = record.LegendOrder;
             record.LegendOrder = other.LegendOrder;

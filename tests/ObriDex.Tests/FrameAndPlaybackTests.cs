@@ -77,4 +77,29 @@ public class FrameAndPlaybackTests
             Assert.False(form.Get<Timer>("timer").Enabled);
         });
     }
+
+    [Fact]
+    public void ChangesThatDropGeneratedFramesStopThePlaybackFirst()
+    {
+        Ui.WithForm(form =>
+        {
+            form.AddText("Stay", 10, 5);
+            form.Animate("Fade In", 3);
+            form.AddText("Go", 100, 5);
+            form.Animate("Pulse", 3);
+            foreach (System.Action change in new System.Action[]
+            {
+                () => form.Get<FlowLayoutPanel>("animationLegend").Find<Button>("Down").PerformClick(),
+                () => form.Press("Delete Selected"),
+                () => form.Press("Clear Frame"),
+            })
+            {
+                form.Press("Play");
+                change();
+                Assert.False(form.Get<bool>("playing"));
+                form.Call("PreviewTick");
+            }
+            Assert.Empty(form.Animations());
+        });
+    }
 }

@@ -56,6 +56,7 @@ public partial class Form1 : Form
 
     private void ClearFrame()
     {
+        StopPreview();
         FrameData frame = frames[currentFrame];
 
         // Animations tied to this frame are removed: their generated frames leave the
@@ -204,6 +205,7 @@ public partial class Form1 : Form
             return;
         }
 
+        StopPreview();
         int deletedLayer = selectedLayer;
         FrameData frame = frames[currentFrame];
 

@@ -233,7 +233,7 @@ namespace ObriDex
                 // ImageMagick Modulate requires a saturation argument together with hue; 100%
                 // preserves the layer's existing saturation so the Hue Shift control remains independent.
                 double hue = (l.HueShift % 360d + 360d) % 360d;
-                double hueSetpoint = 100d + hue / 360d * 100d;
+                double hueSetpoint = 100d + hue / 360d * 200d;
                 image.Modulate(new Percentage(100), new Percentage(100), new Percentage(hueSetpoint));
             }
             return MagickToBitmap(image);

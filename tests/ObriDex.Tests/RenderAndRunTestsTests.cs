@@ -49,6 +49,9 @@ public class RenderAndRunTestsTests
                 Assert.Equal(new Size(320, 50), fine.Size);
                 Assert.Equal(Color.Red.ToArgb(), fine.GetPixel(40, 20).ToArgb());
             }
+            image.HueShift = 90;
+            using (var shifted = Render(form, frame, 1, -1))
+                Assert.InRange(shifted.GetPixel(40, 20).GetHue(), 88f, 92f);
         });
     }
 

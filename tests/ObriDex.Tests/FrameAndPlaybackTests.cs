@@ -22,8 +22,10 @@ public class FrameAndPlaybackTests
             Assert.Equal(1, form.Get<int>("currentFrame"));
             Assert.Empty(form.CurrentFrame().Layers());
 
-            FrameButton(form, 0).PerformClick();
+            var clicked = FrameButton(form, 0);
+            clicked.PerformClick();
             Assert.Same(first, form.CurrentFrame());
+            Assert.True(clicked.IsDisposed);
             form.Press("Duplicate");
             Assert.Equal(3, form.Frames().Count);
             Assert.Equal(1, form.Get<int>("currentFrame"));

@@ -129,7 +129,7 @@ namespace ObriDex
                 }
 
                 animation.Generated = generated;
-                animation.TotalDuration = fps * frameCount;
+                animation.TotalDuration = fps * frameCount * repeatCount;
 
                 if (generated.Count > 0)
                 {

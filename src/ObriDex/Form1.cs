@@ -684,7 +684,7 @@ private void RunAutomatedRegressionTests()
         record.Direction = direction;
         record.SpeedMs = speedMs;
         record.RepeatCount = repeat;
-        record.TotalDuration = frameDuration * frameCount;
+        record.TotalDuration = frameDuration * frameCount * repeat;
         record.FrameCount = frameCount;
         record.EndX = endX;
         record.EndY = endY;

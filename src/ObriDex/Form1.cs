@@ -1,793 +1,136 @@
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Text;
-using System.Text.Json;
-using System.Windows.Forms;
-using ImageMagick;
-namespace ObriDex;
-
-public partial class Form1 : Form
-{
-private void RunAutomatedRegressionTests()
-{
-    StopPreview();
-
-    var results = new List<RegressionTestResult>();
-    string[] effects =
-    {
-        "Fade In","Fade Out","Slide","Zoom In","Zoom Out","Pan","Bounce",
-        "Pulse","Shake / Vibrate","Spin / Rotate","Blink / Flash",
-        "Color Pulse","Glow Pulse","Drop Shadow","Text Reveal",
-        "Typewriter","Marquee / Scroll","Wipe Reveal","Crossfade",
-        "Path Movement","Swing","Float","Jitter","Blur In / Blur Out",
-        "Grayscale -> Color","Brightness / Contrast transition",
-        "Hue Shift","Background Gradient Animation"
-    };
-
-    UseWaitCursor = true;
-    Cursor.Current = Cursors.WaitCursor;
-
-    try
-    {
-        // ---------------------------------------------------------
-        // PER EFFECT: deterministic state check + render safety
-        // ---------------------------------------------------------
-        foreach (string effect in effects)
-        {
-            FrameData source = null;
-
-            try
-            {
-                source = new FrameData
-                {
-                    BaseImage = Blank(Color.White),
-                    Duration = 500,
-                    Layers = new List<LayerData>
-                    {
-                        new LayerData
-                        {
-                            Type = "text",
-                            X = 40,
-                            Y = 10,
-                            Width = 180,
-                            Height = 30,
-                            Text = "BeldevexGIF Test",
-                            FontName = "Segoe UI",
-                            FontSize = 18,
-                            Bold = true,
-                            Color = "#204080",
-                            Opacity = 1
-                        }
-                    }
-                };
-
-                var original = source.Layers[0].Clone();
-
-                var record = new AnimationRecord
-                {
-                    Id = 1,
-                    Effect = effect,
-                    Direction = "Left",
-                    SpeedMs = 100,
-                    RepeatCount = 1,
-                    FrameCount = 9,
-                    EndX = 120,
-                    EndY = 20,
-                    Amount = 1,
-                    Angle = 360,
-                    Radius = 8,
-                    Intensity = 0.8f,
-                    StartScale = 0.7f,
-                    EndScale = 1f,
-                    StartValue = 0.65f,
-                    EndValue = 1f,
-                    SecondaryColor = "#FF8000",
-                    Easing = "Smooth",
-                    Source = source,
-                    SourceDuration = 500,
-                    LayerIndex = 0,
-                    AfterSource = false,
-                    Order = 1,
-                    LegendOrder = 1
-                };
-
-                var bounds = LayerBounds(original);
-
-                var f0 = original.Clone();
-                var f25 = original.Clone();
-                var f50 = original.Clone();
-                var f75 = original.Clone();
-                var f100 = original.Clone();
-
-                ApplyEffectFrame(record, f0, original, bounds, source, 0.00f);
-                ApplyEffectFrame(record, f25, original, bounds, source, 0.25f);
-                ApplyEffectFrame(record, f50, original, bounds, source, 0.50f);
-                ApplyEffectFrame(record, f75, original, bounds, source, 0.75f);
-                ApplyEffectFrame(record, f100, original, bounds, source, 1.00f);
-
-                bool stateChanged =
-                    RegressionLayerChanged(original, f0) ||
-                    RegressionLayerChanged(original, f25) ||
-                    RegressionLayerChanged(original, f50) ||
-                    RegressionLayerChanged(original, f75) ||
-                    RegressionLayerChanged(original, f100);
-
-                if (effect == "Background Gradient Animation")
-                {
-                    var gradientFrame = new FrameData
-                    {
-                        BaseImage = new Bitmap(source.BaseImage),
-                        Duration = 100,
-                        Layers = new List<LayerData> { original.Clone() },
-                        AnimatedGradient = true,
-                        GradientStartColor = "#FFFFFF",
-                        GradientEndColor = record.SecondaryColor,
-                        GradientProgress = 0.5f,
-                        GradientDirection = record.Direction
-                    };
-                    try
-                    {
-                        using var gradientRender = RenderFrame(gradientFrame, 1, -1, false);
-                        if (gradientRender.Width != CW || gradientRender.Height != CH)
-                            throw new InvalidOperationException(
-                                $"Gradient render size {gradientRender.Width}x{gradientRender.Height}, expected {CW}x{CH}.");
-                        int y = Math.Max(0, gradientRender.Height / 2);
-                        var a = gradientRender.GetPixel(Math.Min(2, gradientRender.Width - 1), y);
-                        var b = gradientRender.GetPixel(Math.Max(0, gradientRender.Width - 3), y);
-                        if (a.ToArgb() == b.ToArgb())
-                            throw new InvalidOperationException("Gradient render produced no detectable background variation.");
-                    }
-                    finally
-                    {
-                        DisposeFrameResources(gradientFrame);
-                    }
-                    stateChanged = true;
-                }
-
-                if (!stateChanged)
-                    throw new InvalidOperationException("Effect produced no detectable layer-state change.");
-
-                var renderFrame = new FrameData
-                {
-                    BaseImage = new Bitmap(source.BaseImage),
-                    Duration = 100,
-                    Layers = new List<LayerData> { f50.Clone() }
-                };
-
-                try
-                {
-                    using var render = RenderFrame(renderFrame, 1, -1, false);
-
-                    if (render.Width != CW ||
-                        render.Height != CH)
-                        throw new InvalidOperationException(
-                            $"Render size {render.Width}x{render.Height}, expected {CW}x{CH}.");
-                }
-                finally
-                {
-                    DisposeFrameResources(renderFrame);
-                }
-
-                results.Add(new RegressionTestResult
-                {
-                    Name = effect,
-                    Passed = true,
-                    Detail = "state + render PASS"
-                });
-            }
-            catch (Exception ex)
-            {
-                results.Add(new RegressionTestResult
-                {
-                    Name = effect,
-                    Passed = false,
-                    Detail = ex.Message
-                });
-            }
-            finally
-            {
-                if (source != null)
-                    DisposeFrameResources(source);
-            }
-        }
-
-        // ---------------------------------------------------------
-        // PRODUCTION-LIKE: generation + regeneration propagation
-        // ---------------------------------------------------------
-        FrameData chainSource = null;
-
-        try
-        {
-            chainSource = new FrameData
-            {
-                BaseImage = Blank(Color.White),
-                Duration = 500,
-                Layers = new List<LayerData>
-                {
-                    new LayerData
-                    {
-                        Type = "text",
-                        X = 30,
-                        Y = 10,
-                        Width = 180,
-                        Height = 30,
-                        Text = "Chain Test",
-                        FontName = "Segoe UI",
-                        FontSize = 18,
-                        Bold = true,
-                        Color = "#000000",
-                        Opacity = 1
-                    }
-                }
-            };
-
-            frames.Add(chainSource);
-
-            var record = new AnimationRecord
-            {
-                Id = nextAnimationId++,
-                Effect = "Shake / Vibrate",
-                Direction = "Left",
-                SpeedMs = 100,
-                RepeatCount = 1,
-                FrameCount = 9,
-                EndX = 30,
-                EndY = 10,
-                Amount = 1,
-                Angle = 360,
-                Radius = 8,
-                Intensity = 0.8f,
-                StartScale = 1,
-                EndScale = 1,
-                StartValue = 0,
-                EndValue = 1,
-                SecondaryColor = "#FFFFFF",
-                Easing = "Smooth",
-                Source = chainSource,
-                SourceDuration = 500,
-                LayerIndex = 0,
-                AfterSource = false,
-                Order = 1,
-                LegendOrder = animations.Select(a => a.LegendOrder)
-                                        .DefaultIfEmpty(0)
-                                        .Max() + 1
-            };
-
-            animations.Add(record);
-
-            RegenerateAnimationChain(chainSource);
-
-            if (record.Generated.Count != record.FrameCount)
-                throw new InvalidOperationException(
-                    $"Generated {record.Generated.Count} frames; expected {record.FrameCount}.");
-
-            foreach (var genFrame in record.Generated)
-            {
-                using var render = RenderFrame(genFrame, 1, -1, false);
-
-                if (render.Width != CW ||
-                    render.Height != CH)
-                    throw new InvalidOperationException("Generated-frame render dimensions invalid.");
-            }
-
-            chainSource.Layers[0].Text = "Updated Chain Test";
-
-            RegenerateAnimationChain(chainSource);
-
-            if (record.Generated.Count != record.FrameCount)
-                throw new InvalidOperationException("Regeneration changed generated frame count.");
-
-            if (record.Generated.Count == 0 ||
-                record.Generated[0].Layers.Count == 0 ||
-                record.Generated[0].Layers[0].Text != "Updated Chain Test")
-                throw new InvalidOperationException("Source edit did not propagate through regeneration.");
-
-            results.Add(new RegressionTestResult
-            {
-                Name = "Production regeneration chain",
-                Passed = true,
-                Detail = "generation + source-update propagation PASS"
-            });
-
-            // Cleanup chain test artifacts
-            foreach (var generated in record.Generated.ToList())
-            {
-                if (frames.Remove(generated))
-                    DisposeFrameResources(generated);
-            }
-
-            record.Generated.Clear();
-            animations.Remove(record);
-
-            if (frames.Remove(chainSource))
-            {
-                DisposeFrameResources(chainSource);
-                chainSource = null;
-            }
-        }
-        catch (Exception ex)
-        {
-            results.Add(new RegressionTestResult
-            {
-                Name = "Production regeneration chain",
-                Passed = false,
-                Detail = ex.Message
-            });
-
-            if (chainSource != null)
-            {
-                foreach (var subRecord in animations
-                    .Where(a => ReferenceEquals(a.Source, chainSource))
-                    .ToList())
-                {
-                    foreach (var generated in subRecord.Generated.ToList())
-                    {
-                        if (frames.Remove(generated))
-                            DisposeFrameResources(generated);
-                    }
-
-                    animations.Remove(subRecord);
-                }
-
-                if (frames.Remove(chainSource))
-                {
-                    DisposeFrameResources(chainSource);
-                    chainSource = null;
-                }
-            }
-        }
-
-        // ---------------------------------------------------------
-        // PRODUCTION VALIDATION SUITE
-        // ---------------------------------------------------------
-        RunProductionValidationTests(results);
-
-        // ---------------------------------------------------------
-        // REPORT
-        // ---------------------------------------------------------
-
-        int passed = results.Count(r => r.Passed);
-        int failed = results.Count - passed;
-
-        var report = new StringBuilder();
-
-        report.AppendLine("BeldevexGIF Studio Automated Regression Report");
-        report.AppendLine($"Generated: {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
-        report.AppendLine($"Canvas: {CW} x {CH}");
-        report.AppendLine($"PASS: {passed}");
-        report.AppendLine($"FAIL: {failed}");
-        report.AppendLine("Background Gradient Animation: TESTED");
-        report.AppendLine();
-        report.AppendLine("========================================");
-
-        foreach (var result in results)
-        {
-            report.AppendLine(
-                $"{(result.Passed ? "PASS" : "FAIL")} | {result.Name} | {result.Detail}");
-        }
-
-        report.AppendLine("========================================");
-
-        string reportPath = Path.Combine(
-            AppContext.BaseDirectory,
-            $"BeldevexGIF-Test-Report-{DateTime.Now:yyyyMMdd-HHmmss}.txt"
-        );
-
-        File.WriteAllText(reportPath, report.ToString());
-
-        // Restore app state after chain test
-        RefreshFrames();
-        RefreshAnimationLegend();
-
-        if (frames.Count > 0)
-        {
-            currentFrame = Math.Clamp(currentFrame, 0, frames.Count - 1);
-            ShowCurrentFrame();
-        }
-
-        SetStatus(
-            $"Automated tests complete: {passed} PASS / {failed} FAIL");
-
-        MessageBox.Show(
-            T("Automated regression tests complete.") + "\n\n" +
-            $"PASS: {passed}\n" +
-            $"FAIL: {failed}\n\n" +
-            $"Report:\n{reportPath}",
-            T("BeldevexGIF Studio Tests"),
-            MessageBoxButtons.OK,
-            failed == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
-    }
-    catch (Exception ex)
-    {
-        MessageBox.Show(
-            T("Automated test runner failed.") + "\n\n" + ex.Message,
-            T("BeldevexGIF Studio Tests"),
-            MessageBoxButtons.OK,
-            MessageBoxIcon.Error);
-    }
-    finally
-    {
-        UseWaitCursor = false;
-        Cursor.Current = Cursors.Default;
-    }
+using System.Text.Json; using System.Text.Json.Serialization; using System.Text; using System.Net; using System.Diagnostics;
+namespace ObriDex{ public partial class Form1:Form{
+int CW=>canvasWidth; int CH=>canvasHeight; int canvasWidth=320; int canvasHeight=50; double previewScale=2.0;
+readonly List<FrameData> frames=new(); readonly Stopwatch previewClock=new(); int currentFrame=0; int playIndex=0; bool playing;
+long previewFrameStartMs;
+Color backgroundColor=Color.White;
+string gbanner1ClickUrl="", gbanner2ClickUrl="", gbanner3ClickUrl="";
+readonly List<MemoryStream> gbannerStreams=[];
+PictureBox preview=null!;
+Label previewTitle=null!; Panel previewHeader=null!; Panel previewHost=null!;
+ComboBox bannerSize=null!; bool syncingBannerSize; FlowLayoutPanel frameStrip=null!; ToolStripStatusLabel status=null!; System.Windows.Forms.Timer timer=null!; int selectedLayer=-1;
+int resizeHandle=-1; PictureBox gbanner1=null!, gbanner2=null!, gbanner3=null!; NumericUpDown frameDuration=null!; bool syncingDuration;
+readonly List<AnimationRecord> animations=new(); int nextAnimationId=1; FlowLayoutPanel animationLegend=null!; readonly Font legendButtonFont=new("Segoe UI",8);
+Button languageButton=null!;
+string currentLanguage=string.Empty;
+bool draggingLayer; Point dragStart; Point layerStart; bool resizingLayer; Rectangle resizeStartBounds; float resizeStartFontSize; readonly Color panel=Color.FromArgb(31,35,44), surface=Color.FromArgb(40,44,54);
+List<FrameData> previewPlaybackFrames=new();
+public Form1(){InitializeComponent();WindowState=FormWindowState.Maximized;BuildWorkspace();NewProject();LoadGBanners();}
+Bitmap Blank(Color c){var b=new Bitmap(CW,CH);using var g=Graphics.FromImage(b);g.Clear(c);return b;}
+string T(string key){BeldevexLanguage.Current=currentLanguage;return BeldevexLanguage.T(key);}
+Button B(string text,int width=92){var b=new Button{Text=text,Width=width,Height=36,FlatStyle=FlatStyle.Flat,BackColor=surface,ForeColor=Color.White,Margin=new Padding(4),Cursor=Cursors.Hand};b.FlatAppearance.BorderColor=Color.FromArgb(75,82,96);return b;}
+void BuildWorkspace(){
+// Default to English on startup — do NOT auto-detect system locale.
+if(string.IsNullOrEmpty(currentLanguage)){currentLanguage="en";}
+BeldevexLanguage.Current=currentLanguage;
+timer?.Dispose();preview?.ContextMenuStrip?.Dispose();
+ClearAndDispose(Controls);
+var top=new Panel{Dock=DockStyle.Top,Height=64,BackColor=panel};
+var title=new Label{Text="BeldevexGIF Studio",AutoSize=true,Font=new Font("Segoe UI",17,FontStyle.Bold),ForeColor=Color.White,Location=new Point(18,16)};
+var menus=new FlowLayoutPanel{Dock=DockStyle.Right,Width=560,Height=60,Padding=new Padding(0,10,8,0),WrapContents=false};
+var bNew=B(T("New"),70); var bOpen=B(T("Open"),70); var bSave=B(T("Save"),70); var bExport=B(T("Export GIF"),110);
+// ---- Language button with flag ----
+languageButton=B("Language",120);
+languageButton.Margin=new Padding(20,3,3,3);
+// Store the context menu in a variable so we can show it.
+var languageMenu=new ContextMenuStrip();
+AddLangMenuItem(languageMenu,"en","English"); AddLangMenuItem(languageMenu,"es","Español"); AddLangMenuItem(languageMenu,"fr","Français");
+AddLangMenuItem(languageMenu,"de","Deutsch"); AddLangMenuItem(languageMenu,"it","Italiano"); AddLangMenuItem(languageMenu,"pt","Português");
+AddLangMenuItem(languageMenu,"ja","日本語"); AddLangMenuItem(languageMenu,"ko","한국어"); AddLangMenuItem(languageMenu,"zh","中文");
+// Set initial label and flag from loaded language.
+languageButton.Text=currentLanguage switch{
+    "es"=>"Español","fr"=>"Français","de"=>"Deutsch",
+    "it"=>"Italiano","pt"=>"Português","ja"=>"日本語",
+    "ko"=>"한국어","zh"=>"中文",_=>"English"};
+languageButton.Image=CreateFlagBitmap(currentLanguage);
+languageButton.ImageAlign=ContentAlignment.MiddleLeft;
+languageButton.TextImageRelation=TextImageRelation.ImageBeforeText;
+languageButton.Click+=(s,e2)=>languageMenu.Show(languageButton,new Point(0,languageButton.Height));
+// Wire remaining menu-bar buttons (languageButton already wired above).
+bNew.Click+=(s,e2)=>NewProject(); bOpen.Click+=(s,e2)=>OpenProject(); bSave.Click+=(s,e2)=>SaveProject(); bExport.Click+=(s,e2)=>ExportGif();
+menus.Controls.AddRange(new Control[]{bNew,bOpen,bSave,bExport,languageButton});
+top.Controls.Add(menus);top.Controls.Add(title);
+var left=new Panel{Dock=DockStyle.Left,Width=180,BackColor=panel,Padding=new Padding(12)};
+var tools=new Label{Text=T("TOOLS"),Dock=DockStyle.Top,Height=34,ForeColor=Color.LightGray,Font=new Font("Segoe UI",10,FontStyle.Bold)};
+var toolStack=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false};
+var sizeLabel=new Label{Text=T("BANNER SIZE"),Width=145,Height=24,ForeColor=Color.LightGray,Font=new Font("Segoe UI",9,FontStyle.Bold)};
+bannerSize=new NoArrowComboBox{Width=145,DropDownStyle=ComboBoxStyle.DropDownList};
+bannerSize.Items.AddRange(new object[]{"320 x 50","468 x 60","728 x 90","970 x 90","970 x 250","300 x 250","336 x 280","300 x 600","160 x 600","120 x 600","250 x 250","200 x 200",T("Custom Size...")});bannerSize.SelectedIndex=0;
+bannerSize.SelectedIndexChanged+=(s,e2)=>BannerSizeChanged();
+var bAddImage=B(T("Add Image"),145); var bText=B(T("Add Text"),145); var bEditText=B(T("Edit Text"),145); var bAnimations=B(T("Animation Effects"),145); var bUpdateAnimations=B(T("Update All"),145); var bRunTests=B(T("Run Tests"),145); var bUndoAnimation=B(T("Undo Animation"),145); var bReplace=B(T("Replace Image"),145); var bDelete=B(T("Delete Selected"),145); var bBackground=B(T("Background"),145); var bClearFrame=B(T("Clear Frame"),145);
+bAddImage.Click+=(s,e2)=>AddImage(); bText.Click+=(s,e2)=>AddText(); bEditText.Click+=(s,e2)=>EditSelectedText(); bAnimations.Click+=(s,e2)=>ShowAnimationEffects(); bUpdateAnimations.Click+=(s,e2)=>UpdateAllAnimations(); bRunTests.Click+=(s,e2)=>RunAutomatedRegressionTests(); bUndoAnimation.Click+=(s,e2)=>UndoAnimation(); bReplace.Click+=(s,e2)=>ReplaceSelectedImage(); bDelete.Click+=(s,e2)=>DeleteSelectedLayer(); bBackground.Click+=(s,e2)=>ChooseBackground(); bClearFrame.Click+=(s,e2)=>ClearFrame();
+var animationsLabel=new Label{Text=T("ANIMATIONS"),Width=145,Height=26,Margin=new Padding(0,10,0,0),ForeColor=Color.LightGray,Font=new Font("Segoe UI",9,FontStyle.Bold)};
+animationLegend=new FlowLayoutPanel{Width=145,Height=220,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Margin=new Padding(0)};
+toolStack.Controls.AddRange(new Control[]{sizeLabel,bannerSize,bAddImage,bText,bEditText,bAnimations,bUpdateAnimations,bRunTests,bUndoAnimation,bReplace,bDelete,bBackground,bClearFrame,animationsLabel,animationLegend});
+left.Controls.Add(toolStack);left.Controls.Add(tools);
+// ---- GBanner panel (right side) ----
+var gpanel=new Panel{Dock=DockStyle.Right,Width=288,BackColor=panel,Padding=new Padding(14),AutoScroll=true};
+var gpanelHeader=new Panel{Dock=DockStyle.Top,Height=64,BackColor=panel};
+var gpanelSpacer=new Panel{Dock=DockStyle.Top,Height=250,BackColor=panel,Padding=new Padding(0,0,0,20)};
+gbanner1=new PictureBox{Dock=DockStyle.Fill,SizeMode=PictureBoxSizeMode.Zoom,BackColor=Color.FromArgb(55,60,72),BorderStyle=BorderStyle.FixedSingle,Cursor=Cursors.Hand,AccessibleName="Gbanner1 placeholder"};
+gpanelSpacer.Controls.Add(gbanner1);
+var gpanelSpacer2=new Panel{Dock=DockStyle.Top,Height=250,BackColor=panel,Padding=new Padding(0,0,0,20)};
+gbanner2=new PictureBox{Dock=DockStyle.Fill,SizeMode=PictureBoxSizeMode.Zoom,BackColor=Color.FromArgb(55,60,72),BorderStyle=BorderStyle.FixedSingle,Cursor=Cursors.Hand,AccessibleName="Gbanner2 placeholder"};
+gpanelSpacer2.Controls.Add(gbanner2);
+var gpanelSpacer3=new Panel{Dock=DockStyle.Top,Height=230,BackColor=panel};
+gbanner3=new PictureBox{Dock=DockStyle.Fill,SizeMode=PictureBoxSizeMode.Zoom,BackColor=Color.FromArgb(55,60,72),BorderStyle=BorderStyle.FixedSingle,Cursor=Cursors.Hand,AccessibleName="Gbanner3 placeholder"};
+gpanelSpacer3.Controls.Add(gbanner3);
+gbanner1.Click+=(s,e2)=>OpenGBanner(gbanner1ClickUrl);
+gbanner2.Click+=(s,e2)=>OpenGBanner(gbanner2ClickUrl);
+gbanner3.Click+=(s,e2)=>OpenGBanner(gbanner3ClickUrl);
+gpanel.Controls.Add(gpanelSpacer3);
+gpanel.Controls.Add(gpanelSpacer2);
+gpanel.Controls.Add(gpanelSpacer);
+gpanel.Controls.Add(gpanelHeader);
+// Bottom strip: timeline + frames
+var bottom=new Panel{Dock=DockStyle.Bottom,Height=178,BackColor=panel,Padding=new Padding(12)};
+var timelineLabel=new Label{Text=T("FRAMES / TIMELINE"),Dock=DockStyle.Top,Height=28,ForeColor=Color.LightGray,Font=new Font("Segoe UI",10,FontStyle.Bold)};
+var timelineControls=new FlowLayoutPanel{Dock=DockStyle.Left,Width=205,Padding=new Padding(0,35,0,0),WrapContents=true};
+var playButton=B(T("Play"),88);var stopButton=B(T("Stop"),88);
+playButton.Click+=(s,e2)=>TogglePreview(); stopButton.Click+=(s,e2)=>StopPreview();
+var durationLabel=new Label{Text=T("Frame Timing (ms)"),Width=112,Height=28,TextAlign=ContentAlignment.MiddleLeft,ForeColor=Color.LightGray,Margin=new Padding(4,8,0,0)};
+frameDuration=new NumericUpDown{Minimum=20,Maximum=60000,Increment=50,Value=500,Width=76,Height=28,Margin=new Padding(0,8,4,0)};
+frameDuration.ValueChanged+=(s,e2)=>UpdateFrameDuration();
+timelineControls.Controls.AddRange(new Control[]{playButton,stopButton,durationLabel,frameDuration});
+frameStrip=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoScroll=true,WrapContents=false,Padding=new Padding(8,30,8,8)};bottom.Controls.Add(frameStrip);bottom.Controls.Add(timelineControls);bottom.Controls.Add(timelineLabel);timelineLabel.BringToFront();
+var holder=new Panel{Dock=DockStyle.Fill,BackColor=Color.FromArgb(20,23,29),Padding=new Padding(0,64,0,0)};
+previewTitle=new Label{Text=$"{CW} x {CH} BANNER PREVIEW | {previewScale*100:0}% VIEW",AutoSize=true,ForeColor=Color.White,Font=new Font("Segoe UI",9,FontStyle.Bold)};
+preview=new PictureBox{Width=(int)Math.Round(CW*previewScale),Height=(int)Math.Round(CH*previewScale),SizeMode=PictureBoxSizeMode.StretchImage,BorderStyle=BorderStyle.FixedSingle,BackColor=Color.White,Cursor=Cursors.Default};
+preview.Paint+=PreviewPaint;
+var layerMenu=new ContextMenuStrip();
+layerMenu.Items.Add("Bring to Front",null,(s,e2)=>BringLayerToFront());
+layerMenu.Items.Add("Bring Forward",null,(s,e2)=>BringLayerForward());
+layerMenu.Items.Add(new ToolStripSeparator());
+layerMenu.Items.Add("Send Backward",null,(s,e2)=>SendLayerBackward());
+layerMenu.Items.Add("Send to Back",null,(s,e2)=>SendLayerToBack());
+layerMenu.Items.Add(new ToolStripSeparator());
+layerMenu.Items.Add("Align Left",null,(s,e2)=>AlignLayerLeft()); layerMenu.Items.Add("Align Center",null,(s,e2)=>AlignLayerCenter()); layerMenu.Items.Add("Align Right",null,(s,e2)=>AlignLayerRight());
+preview.ContextMenuStrip=layerMenu;
+preview.MouseDown+=PreviewMouseDown;preview.MouseMove+=PreviewMouseMove;preview.MouseUp+=(s,e2)=>{draggingLayer=false;resizingLayer=false;return;};
+// Key handling (once: a language change runs BuildWorkspace again)
+if(!KeyPreview){KeyPreview=true;KeyDown+=(s,e2)=>{if(e2.Control&&e2.KeyCode==Keys.Z){UndoAnimation();e2.Handled=true;}return;};}
+previewHeader=new Panel{Visible=false};previewHost=new Panel{Dock=DockStyle.Fill,BackColor=Color.FromArgb(20,23,29)};previewTitle.AutoSize=false;previewTitle.Height=20;previewTitle.TextAlign=ContentAlignment.MiddleRight;previewHost.Controls.Add(preview);previewHost.Controls.Add(previewTitle);previewTitle.BringToFront();
+holder.Controls.Add(previewHost);
+previewHost.Resize+=(s,e2)=>FitPreview();
+var statusStrip=new StatusStrip{BackColor=Color.FromArgb(17,20,25),ForeColor=Color.LightGray};status=new ToolStripStatusLabel("Ready");statusStrip.Items.Add(status);
+timer=new System.Windows.Forms.Timer();timer.Tick+=(s,e2)=>PreviewTick();
+Controls.Add(holder);Controls.Add(left);Controls.Add(gpanel);Controls.Add(bottom);Controls.Add(top);Controls.Add(statusStrip);top.BringToFront();statusStrip.BringToFront();
 }
-
-    private void UpdateAllAnimations()
-    {
-        StopPreview();
-        if (animations.Count == 0)
-        {
-            foreach (var frame in frames)
-            {
-                frame.PreviewCache?.Dispose();
-                frame.PreviewCache = null;
-            }
-
-            ShowCurrentFrame();
-            RefreshFrames();
-            SetStatus(T("Update All complete - no animations to regenerate"));
-            return;
-        }
-
-        UseWaitCursor = true;
-        Cursor.Current = Cursors.WaitCursor;
-        try
-        {
-            foreach (var source in animations.OrderBy(a => a.LegendOrder)
-                                              .ThenBy(a => a.Id)
-                                              .Select(a => a.Source)
-                                              .Where(source => frames.Contains(source))
-                                              .Distinct()
-                                              .ToList())
-            {
-                source.PreviewCache?.Dispose();
-                source.PreviewCache = null;
-                RegenerateAnimationChain(source);
-            }
-
-            foreach (var frame in frames)
-            {
-                frame.PreviewCache?.Dispose();
-                frame.PreviewCache = null;
-            }
-
-            if (currentFrame < 0 || currentFrame >= frames.Count)
-                currentFrame = 0;
-
-            ShowCurrentFrame();
-            RefreshFrames();
-            RefreshAnimationLegend();
-            SetStatus($"Update All complete - {animations.Count} animation(s) regenerated");
-        }
-        catch (Exception ex)
-        {
-            MessageBox.Show(T("Update All failed.") + "\n\n" + ex.Message, "BeldevexGIF Studio");
-        }
-        finally
-        {
-            UseWaitCursor = false;
-            Cursor.Current = Cursors.Default;
-        }
-    }
-
-    private void UndoAnimation()
-    {
-        if (animations.Count == 0)
-        {
-            SetStatus(T("No animation to undo"));
-            return;
-        }
-
-        DeleteAnimation(animations[^1], fromUndo: true);
-    }
-
-    private void DeleteAnimation(AnimationRecord record, bool fromUndo = false)
-    {
-        if (!animations.Contains(record))
-        {
-            SetStatus(T("Animation is no longer available"));
-            return;
-        }
-
-        StopPreview();
-
-        foreach (var generated in record.Generated.ToList())
-        {
-            if (frames.Remove(generated))
-                DisposeFrameResources(generated);
-        }
-
-        animations.Remove(record);
-
-        if (frames.Contains(record.Source))
-        {
-            bool otherAnimationExists = animations.Any(a => ReferenceEquals(a.Source, record.Source));
-            if (otherAnimationExists)
-                RegenerateAnimationChain(record.Source);
-            else
-                record.Source.Duration = record.SourceDuration;
-        }
-
-        if (frames.Count > 0)
-        {
-            int sourceIndex = frames.IndexOf(record.Source);
-            currentFrame = sourceIndex >= 0 ? sourceIndex : Math.Clamp(currentFrame, 0, frames.Count - 1);
-
-            selectedLayer = sourceIndex >= 0 && record.LayerIndex >= 0 &&
-                            record.LayerIndex < record.Source.Layers.Count
-                ? record.LayerIndex
-                : -1;
-
-            ShowCurrentFrame();
-            RefreshFrames();
-        }
-
-        RefreshAnimationLegend();
-        SetStatus(fromUndo ? $"Animation {record.Id} undone" : $"Animation {record.Id} deleted");
-    }
-
-    private void EditAnimation(AnimationRecord record)
-    {
-        if (!animations.Contains(record) || !frames.Contains(record.Source))
-        {
-            SetStatus(T("Animation source is no longer available"));
-            return;
-        }
-
-        int sourceIndex = frames.IndexOf(record.Source);
-        if (sourceIndex < 0 || record.LayerIndex < 0 || record.LayerIndex >= record.Source.Layers.Count)
-        {
-            SetStatus(T("Animation layer is no longer available"));
-            return;
-        }
-
-        StopPreview();
-        currentFrame = sourceIndex;
-        selectedLayer = record.LayerIndex;
-        ShowCurrentFrame();
-        RefreshFrames();
-        ShowAnimationEffects(record);
-    }
-
-    private void GenerateAnimation(
-        string effect,
-        string direction,
-        int layerIndex,
-        int speedMs,
-        int frameCount,
-        int repeatCount,
-        float endX,
-        float endY,
-        float amount,
-        float angle,
-        float radius,
-        float intensity,
-        float startScale,
-        float endScale,
-        float startValue,
-        float endValue,
-        string secondaryColor,
-        string easing,
-        AnimationRecord existing = null)
-    {
-        if (frames.Count == 0)
-            return;
-
-        StopPreview();
-
-        FrameData source;
-        int sourceDuration;
-        int requestedId;
-
-        if (existing != null)
-        {
-            if (!animations.Contains(existing) || !frames.Contains(existing.Source))
-            {
-                SetStatus(T("Animation source is no longer available"));
-                return;
-            }
-
-            source = existing.Source;
-            layerIndex = existing.LayerIndex;
-            sourceDuration = existing.SourceDuration;
-            requestedId = existing.Id;
-
-            foreach (var generated in existing.Generated.ToList())
-            {
-                if (frames.Remove(generated))
-                    DisposeFrameResources(generated);
-            }
-
-            existing.Generated.Clear();
-        }
-        else
-        {
-            source = frames[currentFrame];
-            sourceDuration = animations.FirstOrDefault(a => a.Source == source)?.SourceDuration ?? source.Duration;
-            requestedId = nextAnimationId++;
-        }
-
-        if (layerIndex < 0 || layerIndex >= source.Layers.Count)
-        {
-            SetStatus(T("Animation layer is no longer available"));
-            return;
-        }
-
-        speedMs = Math.Clamp(speedMs, 10, 500);
-        int frameDuration = Math.Clamp((int)Math.Round(10000.0 / speedMs), 20, 1000);
-        int repeat = Math.Max(1, repeatCount);
-
-        bool beforeSource =
-            effect == "Fade In" ||
-            effect == "Slide" ||
-            effect == "Zoom In" ||
-            effect == "Zoom Out" ||
-            effect == "Bounce" ||
-            effect == "Pulse" ||
-            effect == "Shake / Vibrate" ||
-            effect == "Spin / Rotate" ||
-            effect == "Blink / Flash" ||
-            effect == "Color Pulse" ||
-            effect == "Glow Pulse" ||
-            effect == "Swing" ||
-            effect == "Float" ||
-            effect == "Jitter" ||
-            effect == "Blur In / Blur Out";
-        bool afterSource = !beforeSource;
-
-        AnimationRecord record;
-
-        if (existing == null)
-        {
-            int order = animations
-                .Where(a => ReferenceEquals(a.Source, source) && a.AfterSource == afterSource)
-                .Select(a => a.Order)
-                .DefaultIfEmpty(0)
-                .Max() + 1;
-
-            record = new AnimationRecord
-            {
-                Id = requestedId,
-                Source = source,
-                SourceDuration = sourceDuration,
-                LayerIndex = layerIndex,
-                AfterSource = afterSource,
-                Order = order,
-                LegendOrder = animations.Select(a => a.LegendOrder).DefaultIfEmpty(0).Max() + 1
-            };
-            animations.Add(record);
-        }
-        else
-        {
-            record = existing;
-            if (record.AfterSource != afterSource)
-            {
-                record.AfterSource = afterSource;
-                record.Order = animations
-                    .Where(a => !ReferenceEquals(a, record) &&
-                                ReferenceEquals(a.Source, source) &&
-                                a.AfterSource == afterSource)
-                    .Select(a => a.Order)
-                    .DefaultIfEmpty(0)
-                    .Max() + 1;
-            }
-        }
-
-        source.Duration = frameDuration;
-        record.Effect = effect;
-        record.Direction = direction;
-        record.SpeedMs = speedMs;
-        record.RepeatCount = repeat;
-        record.TotalDuration = frameDuration * frameCount * repeat;
-        record.FrameCount = frameCount;
-        record.EndX = endX;
-        record.EndY = endY;
-        record.Amount = amount;
-        record.Angle = angle;
-        record.Radius = radius;
-        record.Intensity = intensity;
-        record.StartScale = startScale;
-        record.EndScale = endScale;
-        record.StartValue = startValue;
-        record.EndValue = endValue;
-        record.SecondaryColor = string.IsNullOrWhiteSpace(secondaryColor)
-            ? "#FFFFFF"
-            : secondaryColor;
-        record.Easing = string.IsNullOrWhiteSpace(easing)
-            ? "Smooth"
-            : easing;
-
-        RegenerateAnimationChain(source);
-
-        currentFrame = frames.IndexOf(source);
-        if (currentFrame < 0)
-            currentFrame = 0;
-
-        selectedLayer = layerIndex;
-        ShowCurrentFrame();
-        RefreshFrames();
-        RefreshAnimationLegend();
-        SetStatus(
-            existing == null
-            ? $"Animation {record.Id} added: {effect}"
-            : $"Animation {record.Id} updated: {effect}");
-    }
-
-    private void RemoveAnimationRecordForFrameDeletion(AnimationRecord record, FrameData deleting)
-    {
-        foreach (var generated in record.Generated.ToList())
-        {
-            if (!ReferenceEquals(generated, deleting) && frames.Remove(generated))
-                DisposeFrameResources(generated);
-        }
-
-        if (!ReferenceEquals(record.Source, deleting) && frames.Contains(record.Source))
-        {
-            record.Source.Duration = record.SourceDuration;
-        }
-
-        animations.Remove(record);
-    }
-
-    private void RemoveAnimationsForSourceFrame(FrameData source)
-    {
-        foreach (var record in animations.Where(a => ReferenceEquals(a.Source, source)).ToList())
-        {
-            foreach (var generated in record.Generated.ToList())
-            {
-                if (frames.Remove(generated))
-                    DisposeFrameResources(generated);
-            }
-
-            source.Duration = record.SourceDuration;
-            animations.Remove(record);
-        }
-        RefreshAnimationLegend();
-    }
-
-    private void RemoveAnimationsForLayer(FrameData source, int layerIndex)
-    {
-        foreach (var record in animations
-            .Where(a => ReferenceEquals(a.Source, source) && a.LayerIndex == layerIndex)
-            .ToList())
-        {
-            foreach (var generated in record.Generated.ToList())
-            {
-                if (frames.Remove(generated))
-                    DisposeFrameResources(generated);
-            }
-
-            source.Duration = record.SourceDuration;
-            animations.Remove(record);
-        }
-    }
-
-    private void ApplyAnimationScale(LayerData target, LayerData source, Rectangle sourceBounds, float scale)
-    {
-        scale = Math.Max(0.05f, scale);
-        float sourceCenterX = sourceBounds.Left + sourceBounds.Width / 2f;
-        float sourceCenterY = sourceBounds.Top + sourceBounds.Height / 2f;
-
-        if (target.Type == "image")
-        {
-            target.Width = Math.Max(1, (int)Math.Round(source.Width * scale));
-            target.Height = Math.Max(1, (int)Math.Round(source.Height * scale));
-            target.X = sourceCenterX - target.Width / 2f;
-            target.Y = sourceCenterY - target.Height / 2f;
-        }
-        else
-        {
-            target.FontSize = Math.Max(1, source.FontSize * scale);
-            Rectangle targetBounds = LayerBounds(target);
-            target.X = sourceCenterX - targetBounds.Width / 2f;
-            target.Y = sourceCenterY - targetBounds.Height / 2f;
-        }
-    }
-
-}
+void BannerSizeChanged(){if(syncingBannerSize||bannerSize.SelectedIndex<0)return;
+if(bannerSize.SelectedIndex==12){using var d=new CustomSizeDialog(CW,CH);if(d.ShowDialog(this)!=DialogResult.OK){SyncBannerSize();return;}canvasWidth=d.WidthValue;canvasHeight=d.HeightValue;}
+else{int[] w={320,468,728,970,970,300,336,300,160,120,250,200};int[] h={50,60,90,90,250,250,280,600,600,600,250,200};canvasWidth=w[bannerSize.SelectedIndex];canvasHeight=h[bannerSize.SelectedIndex];}
+NewProject();}
+void SyncBannerSize(){int i=bannerSize.Items.IndexOf($"{CW} x {CH}");syncingBannerSize=true;bannerSize.SelectedIndex=i>=0&&i<12?i:12;syncingBannerSize=false;}
+void FitPreview(){if(previewHost==null||preview==null||previewTitle==null||previewHeader==null)return;previewTitle.Visible=false;int availableWidth=Math.Max(1,previewHost.ClientSize.Width-40);int availableHeight=Math.Max(1,previewHost.ClientSize.Height-40);double oldScale=previewScale;previewScale=Math.Min(2.0,Math.Min((double)availableWidth/CW,(double)availableHeight/CH));previewScale=Math.Max(0.05,previewScale);if(frames.Count>0&&!playing&&Math.Abs(oldScale-previewScale)>0.0001)InvalidateCurrentFrame();preview.Width=Math.Max(1,(int)Math.Round(CW*previewScale));preview.Height=Math.Max(1,(int)Math.Round(CH*previewScale));preview.Left=Math.Max(10,(previewHost.ClientSize.Width-preview.Width)/2);preview.Top=Math.Max(10,(previewHost.ClientSize.Height-preview.Height)/2);previewTitle.Width=300;previewTitle.Left=Math.Max(10,previewHost.ClientSize.Width-previewTitle.Width-12);previewTitle.Top=Math.Max(10,previewHost.ClientSize.Height-previewTitle.Height-10);previewTitle.Text=$"{CW} x {CH} BANNER PREVIEW | {previewScale*100:0}% VIEW";preview.Invalidate();}
+void ClearAndDispose(Control.ControlCollection controls){var old=controls.Cast<Control>().ToList();controls.Clear();old.ForEach(c=>c.Dispose());}
+void DisposeFrameResources(FrameData f){f.PreviewCache?.Dispose();foreach(var l in f.Layers)l.CachedImage?.Dispose();f.BaseImage.Dispose();}
+void NewProject(){StopPreview();foreach(var o in frames)DisposeFrameResources(o);frames.Clear();ClearAnimationRecords();backgroundColor=Color.White;frames.Add(new FrameData{BaseImage=Blank(backgroundColor),Duration=500});currentFrame=0;ShowCurrentFrame();RefreshFrames();FitPreview();SetStatus($"New {CW} x {CH} project");}
+void ShowCurrentFrame(){if(frames.Count==0)return;selectedLayer=Math.Min(selectedLayer,frames[currentFrame].Layers.Count-1);if(frameDuration!=null){syncingDuration=true;frameDuration.Value=(decimal)Math.Clamp(frames[currentFrame].Duration,(int)frameDuration.Minimum,(int)frameDuration.Maximum);syncingDuration=false;}UpdatePreviewImage();SetStatus($"{T("Frame")} {currentFrame+1} {T("of")} {frames.Count}  |  {frames[currentFrame].Duration} ms");}
+void RefreshFrames(){frameStrip.SuspendLayout();ClearAndDispose(frameStrip.Controls);for(int i=0;i<frames.Count;i++){int n=i;var b=B($"{T("Frame")} {i+1}\n{frames[i].Duration} ms",105);b.Height=82;if(i==currentFrame)b.BackColor=Color.FromArgb(58,91,145);b.Click+=(_,_)=>{StopPreview();currentFrame=n;ShowCurrentFrame();RefreshFrames();};frameStrip.Controls.Add(b);}var add=B(T("+ Frame"),90);add.Height=82;add.Click+=(_,_)=>AddFrame();var dup=B(T("Duplicate"),90);dup.Height=82;dup.Click+=(_,_)=>DuplicateFrame();var delf=B(T("Delete"),80);delf.Height=82;delf.Click+=(_,_)=>DeleteFrame();frameStrip.Controls.Add(add);frameStrip.Controls.Add(dup);frameStrip.Controls.Add(delf);frameStrip.ResumeLayout();}
+void RefreshAnimationLegend(){if(animationLegend==null)return;animationLegend.SuspendLayout();ClearAndDispose(animationLegend.Controls);var ordered=animations.OrderBy(a=>a.LegendOrder).ThenBy(a=>a.Id).ToList();if(ordered.Count==0)animationLegend.Controls.Add(new Label{Text=T("No animations"),Width=125,Height=24,ForeColor=Color.Gray});
+foreach(var a in ordered){var entry=new FlowLayoutPanel{Width=125,Height=84,Margin=new Padding(0,0,0,6)};entry.Controls.Add(new Label{Text=$"{a.Id}. {T(a.Effect)}",Width=122,Height=20,ForeColor=Color.White});foreach(var(text,action)in new(string,Action)[]{(T("Edit"),()=>EditAnimation(a)),(T("Up"),()=>MoveAnimation(a,-1)),(T("Down"),()=>MoveAnimation(a,1)),(T("Delete"),()=>DeleteAnimation(a))}){var b=B(text,58);b.Height=26;b.Margin=new Padding(1);b.Font=legendButtonFont;b.Click+=(_,_)=>action();entry.Controls.Add(b);}animationLegend.Controls.Add(entry);}animationLegend.ResumeLayout();}
+void AddLangMenuItem(ContextMenuStrip menu,string code,string name){menu.Items.Add(name,CreateFlagBitmap(code),(s,e2)=>{StopPreview();currentLanguage=code;var banners=new[]{gbanner1.Image,gbanner2.Image,gbanner3.Image};BuildWorkspace();gbanner1.Image=banners[0];gbanner2.Image=banners[1];gbanner3.Image=banners[2];SyncBannerSize();ShowCurrentFrame();RefreshFrames();RefreshAnimationLegend();FitPreview();});}
+void UpdateFrameDuration(){if(syncingDuration||frames.Count==0)return;frames[currentFrame].Duration=(int)frameDuration.Value;ShowCurrentFrame();RefreshFrames();}
+void ClearAnimationRecords(){animations.Clear();nextAnimationId=1;RefreshAnimationLegend();}
+void AddFrame(){StopPreview();frames.Add(new FrameData{BaseImage=Blank(backgroundColor),Duration=500});currentFrame=frames.Count-1;ShowCurrentFrame();RefreshFrames();}
+}}

@@ -78,15 +78,15 @@ namespace ObriDex
                 int speedMs = Math.Clamp(animation.SpeedMs, 10, 500);
                 int frameCount = Math.Clamp(animation.FrameCount, 2, 240);
                 int repeatCount = Math.Max(1, animation.RepeatCount);
-                int fps = (int)Math.Round(10000.0 / speedMs);
-                fps = Math.Clamp(fps, 20, 1000);
+                int frameDuration = (int)Math.Round(10000.0 / speedMs);
+                frameDuration = Math.Clamp(frameDuration, 20, 1000);
 
                 if (animation.Effect == "Path Movement")
                 {
                     int desiredDuration = Math.Clamp((int)Math.Round(100000.0 / speedMs), 200, 10000);
                     const int maxCreatedFrames = 240;
                     frameCount = Math.Clamp((int)Math.Ceiling(desiredDuration / 30.0) + 1, 2, maxCreatedFrames);
-                    fps = Math.Max(20, (int)Math.Round((double)desiredDuration / frameCount));
+                    frameDuration = Math.Max(20, (int)Math.Round((double)desiredDuration / frameCount));
                 }
 
                 LayerData animatedTemplate = chainState[animation.LayerIndex].Clone();
@@ -109,7 +109,7 @@ namespace ObriDex
                         {
                             BaseImage = new Bitmap(source.BaseImage),
                             Layers = chainState.Select(x => x.Clone()).ToList(),
-                            Duration = fps
+                            Duration = frameDuration
                         };
 
                         LayerData animatedLayer = f.Layers[animation.LayerIndex];
@@ -129,7 +129,7 @@ namespace ObriDex
                 }
 
                 animation.Generated = generated;
-                animation.TotalDuration = fps * frameCount * repeatCount;
+                animation.TotalDuration = frameDuration * frameCount * repeatCount;
 
                 if (generated.Count > 0)
                 {

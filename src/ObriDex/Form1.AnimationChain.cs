@@ -250,9 +250,8 @@ namespace ObriDex
                     l.Opacity = Math.Clamp(startLayer.Opacity * progress, 0, 1);
                     break;
                 case "Path Movement":
-                    float linear = progress;
-                    l.X = startLayer.X + (record.EndX - startLayer.X) * linear;
-                    l.Y = startLayer.Y + (record.EndY - startLayer.Y) * linear;
+                    l.X = startLayer.X + (record.EndX - startLayer.X) * progress;
+                    l.Y = startLayer.Y + (record.EndY - startLayer.Y) * progress;
                     break;
                 case "Swing":
                     l.Rotation = startLayer.Rotation + (float)Math.Sin(progress * Math.PI * 2) * Math.Max(1, record.Angle * 0.08f);

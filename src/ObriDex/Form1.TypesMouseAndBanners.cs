@@ -107,10 +107,9 @@ namespace ObriDex
         {
             if (playing || selectedLayer < 0 || frames.Count == 0 || selectedLayer >= frames[currentFrame].Layers.Count) return;
 
-            var selectedForOverlay = frames[currentFrame].Layers[selectedLayer];
-            if (draggingLayer || resizingLayer) DrawLiveLayer(e.Graphics, selectedForOverlay);
-
             var layer = frames[currentFrame].Layers[selectedLayer];
+            if (draggingLayer || resizingLayer) DrawLiveLayer(e.Graphics, layer);
+
             Rectangle r = LayerBounds(layer);
             Rectangle sr = new Rectangle(
                 (int)Math.Round(r.X * previewScale),
@@ -123,7 +122,7 @@ namespace ObriDex
                 pen.DashStyle = DashStyle.Dash;
                 e.Graphics.DrawRectangle(pen, sr);
 
-                if (frames[currentFrame].Layers[selectedLayer].Type == "image")
+                if (layer.Type == "image")
                 {
                     const int handle = 10;
                     Point[] corners = {

@@ -43,7 +43,7 @@ internal sealed class TextLayerDialog : DarkDialog
             BackColor = Surface,
             ForeColor = Color.White
         };
-        fontInput.Items.AddRange(FontFamily.Families.Select(family => (object)family.Name).ToArray());
+        fontInput.Items.AddRange(FontFamily.Families.Select(family => family.Name).ToArray());
         fontInput.Text = editing ? layer.FontName : "Segoe UI";
         sizeInput = Number(editing ? (decimal)layer.FontSize : 22, 1, 400, 0, 164);
         boldInput = new CheckBox

@@ -217,12 +217,12 @@ namespace ObriDex
         {
             if (!draggingLayer && !resizingLayer && selectedLayer >= 0 && frames.Count > 0)
             {
-                Point hp = CanvasPoint(e);
-                LayerData hl = frames[currentFrame].Layers[selectedLayer];
-                int handle = HitResizeHandle(hl, hp);
+                Point hoverPoint = CanvasPoint(e);
+                LayerData selected = frames[currentFrame].Layers[selectedLayer];
+                int handle = HitResizeHandle(selected, hoverPoint);
                 if (handle == 0 || handle == 2) preview.Cursor = Cursors.SizeNWSE;
                 else if (handle == 1 || handle == 3) preview.Cursor = Cursors.SizeNESW;
-                else if (LayerBounds(hl).Contains(hp)) preview.Cursor = Cursors.SizeAll;
+                else if (LayerBounds(selected).Contains(hoverPoint)) preview.Cursor = Cursors.SizeAll;
                 else preview.Cursor = Cursors.Default;
             }
 
@@ -261,9 +261,9 @@ namespace ObriDex
 
             double dx = (e.X - dragStart.X * previewScale) / previewScale;
             double dy = (e.Y - dragStart.Y * previewScale) / previewScale;
-            var f = frames[currentFrame].Layers[selectedLayer];
-            f.X = layerStart.X + (float)dx;
-            f.Y = layerStart.Y + (float)dy;
+            var dragged = frames[currentFrame].Layers[selectedLayer];
+            dragged.X = layerStart.X + (float)dx;
+            dragged.Y = layerStart.Y + (float)dy;
             preview.Invalidate();
         }
 
@@ -545,7 +545,7 @@ namespace ObriDex
             public TextBox secondaryColor; public Form dialog; public ComboBox effect; public Label directionLabel; public ComboBox direction; public Label endXLabel; public NumericUpDown endX; public Label endYLabel; public NumericUpDown endY; public Label amountLabel; public NumericUpDown amount; public Label angleLabel; public NumericUpDown angle; public Label radiusLabel; public NumericUpDown radius; public Label intensityLabel; public NumericUpDown intensity; public Label startValueLabel; public NumericUpDown startValue; public Label endValueLabel; public NumericUpDown endValue; public Label startScaleLabel; public NumericUpDown startScale; public Label endScaleLabel; public NumericUpDown endScale; public Label colorLabel; public Button chooseColor; public Label parameterHint; public Form1 owner;
             public NumericUpDown speed; public NumericUpDown frameCount; public NumericUpDown repeatCount; public ComboBox easing; public AnimationRecord editing;
 
-            internal void ChooseColorClicked(object a, EventArgs b)
+            internal void ChooseColorClicked(object sender, EventArgs e)
             {
                 using (var colorDialog = new ColorDialog())
                 {
@@ -559,24 +559,24 @@ namespace ObriDex
                 string v = (effect.SelectedItem as LocalizedChoice)?.Value ?? "Fade In";
                 bool moves = v == "Slide" || v == "Pan" || v == "Path Movement" || v == "Marquee / Scroll";
                 bool hasDirection = moves || v == "Shake / Vibrate" || v == "Drop Shadow" || v == "Wipe Reveal";
-                bool uses_amount = v == "Shake / Vibrate" || v == "Drop Shadow" || v == "Float" || v == "Jitter";
-                bool uses_angle = v == "Spin / Rotate" || v == "Swing" || v == "Hue Shift";
-                bool uses_radius = v == "Glow Pulse" || v == "Drop Shadow" || v == "Blur In / Blur Out";
-                bool uses_intensity = v == "Color Pulse" || v == "Glow Pulse" || v == "Drop Shadow";
-                bool uses_color = v == "Color Pulse" || v == "Glow Pulse" || v == "Drop Shadow" || v == "Background Gradient Animation";
-                bool uses_values = v == "Brightness / Contrast transition";
+                bool usesAmount = v == "Shake / Vibrate" || v == "Drop Shadow" || v == "Float" || v == "Jitter";
+                bool usesAngle = v == "Spin / Rotate" || v == "Swing" || v == "Hue Shift";
+                bool usesRadius = v == "Glow Pulse" || v == "Drop Shadow" || v == "Blur In / Blur Out";
+                bool usesIntensity = v == "Color Pulse" || v == "Glow Pulse" || v == "Drop Shadow";
+                bool usesColor = v == "Color Pulse" || v == "Glow Pulse" || v == "Drop Shadow" || v == "Background Gradient Animation";
+                bool usesValues = v == "Brightness / Contrast transition";
                 SetEnabled(directionLabel, direction, hasDirection);
                 SetEnabled(endXLabel, endX, moves);
                 SetEnabled(endYLabel, endY, moves);
-                SetEnabled(amountLabel, amount, uses_amount);
-                SetEnabled(angleLabel, angle, uses_angle);
-                SetEnabled(radiusLabel, radius, uses_radius);
-                SetEnabled(intensityLabel, intensity, uses_intensity);
-                SetEnabled(startValueLabel, startValue, uses_values);
-                SetEnabled(endValueLabel, endValue, uses_values);
-                SetEnabled(startScaleLabel, startScale, uses_values);
-                SetEnabled(endScaleLabel, endScale, uses_values);
-                colorLabel.Enabled = uses_color; secondaryColor.Enabled = uses_color; chooseColor.Enabled = uses_color;
+                SetEnabled(amountLabel, amount, usesAmount);
+                SetEnabled(angleLabel, angle, usesAngle);
+                SetEnabled(radiusLabel, radius, usesRadius);
+                SetEnabled(intensityLabel, intensity, usesIntensity);
+                SetEnabled(startValueLabel, startValue, usesValues);
+                SetEnabled(endValueLabel, endValue, usesValues);
+                SetEnabled(startScaleLabel, startScale, usesValues);
+                SetEnabled(endScaleLabel, endScale, usesValues);
+                colorLabel.Enabled = usesColor; secondaryColor.Enabled = usesColor; chooseColor.Enabled = usesColor;
                 parameterHint.Text =
                     v == "Shake / Vibrate" ? owner.T("Amount controls shake strength. Direction selects horizontal or vertical movement.") :
                     v == "Spin / Rotate" ? owner.T("Angle controls the total rotation.") :
@@ -599,17 +599,17 @@ namespace ObriDex
                     owner.T("The selected effect uses the standard timing controls.");
             }
 
-            internal void EffectChanged(object a, EventArgs b)
+            internal void EffectChanged(object sender, EventArgs e)
             {
                 UpdateParameterControls();
             }
 
-            internal void ApplyClicked(object a, EventArgs b)
+            internal void ApplyClicked(object sender, EventArgs e)
             {
                 owner.GenerateAnimation((effect.SelectedItem as LocalizedChoice)?.Value ?? "Fade In", (direction.SelectedItem as LocalizedChoice)?.Value ?? "Left", owner.selectedLayer, (int)speed.Value, (int)frameCount.Value, (int)repeatCount.Value, (float)endX.Value, (float)endY.Value, (float)amount.Value, (float)angle.Value, (float)radius.Value, (float)intensity.Value, (float)startScale.Value, (float)endScale.Value, (float)startValue.Value, (float)endValue.Value, secondaryColor.Text, (easing.SelectedItem as LocalizedChoice)?.Value ?? "Smooth", editing); dialog.DialogResult = DialogResult.OK; dialog.Close();
             }
 
-            internal void CancelClicked(object a, EventArgs b)
+            internal void CancelClicked(object sender, EventArgs e)
             {
                 dialog.DialogResult = DialogResult.Cancel; dialog.Close();
             }

@@ -9,8 +9,8 @@ internal sealed class NoArrowComboBox : ComboBox
         // Keyboard can change the value without opening the popup list. Reject it outright.
         if (m.Msg == 0x100 || m.Msg == 0x104)
         {
-            int key = m.WParam.ToInt32();
-            if (key == 37 || key == 38 || key == 39 || key == 40) // arrow keys
+            Keys key = (Keys)m.WParam.ToInt32();
+            if (key == Keys.Left || key == Keys.Up || key == Keys.Right || key == Keys.Down)
                 return;
         }
 

@@ -29,7 +29,7 @@ internal static class BeldevexLanguage
         return key;
     }
 
-    private static Dictionary<string, string> Common(params (string Key, string Value)[] values)
+    private static Dictionary<string, string> Table(params (string Key, string Value)[] values)
     {
         Dictionary<string, string> map = new(StringComparer.Ordinal);
         foreach ((string key, string value) in values)
@@ -42,7 +42,7 @@ internal static class BeldevexLanguage
 
     private static Dictionary<string, string> Spanish()
     {
-        return Common(
+        return Table(
             ("New", "Nuevo"),
             ("Open", "Abrir"),
             ("Save", "Guardar"),
@@ -145,7 +145,7 @@ internal static class BeldevexLanguage
 
     private static Dictionary<string, string> French()
     {
-        return Common(
+        return Table(
             ("New", "Nouveau"),
             ("Open", "Ouvrir"),
             ("Save", "Enregistrer"),
@@ -248,7 +248,7 @@ internal static class BeldevexLanguage
 
     private static Dictionary<string, string> German()
     {
-        return Common(
+        return Table(
             ("New", "Neu"),
             ("Open", "Öffnen"),
             ("Save", "Speichern"),
@@ -351,7 +351,7 @@ internal static class BeldevexLanguage
 
     private static Dictionary<string, string> Italian()
     {
-        return Common(
+        return Table(
             ("New", "Nuovo"),
             ("Open", "Apri"),
             ("Save", "Salva"),
@@ -454,7 +454,7 @@ internal static class BeldevexLanguage
 
     private static Dictionary<string, string> Portuguese()
     {
-        return Common(
+        return Table(
             ("New", "Novo"),
             ("Open", "Abrir"),
             ("Save", "Salvar"),
@@ -557,7 +557,7 @@ internal static class BeldevexLanguage
 
     private static Dictionary<string, string> Japanese()
     {
-        return Common(
+        return Table(
             ("New", "新規"),
             ("Open", "開く"),
             ("Save", "保存"),
@@ -658,7 +658,7 @@ internal static class BeldevexLanguage
 
     private static Dictionary<string, string> Korean()
     {
-        return Common(
+        return Table(
             ("New", "새로 만들기"),
             ("Open", "열기"),
             ("Save", "저장"),
@@ -759,7 +759,7 @@ internal static class BeldevexLanguage
 
     private static Dictionary<string, string> Chinese()
     {
-        return Common(
+        return Table(
             ("New", "新建"),
             ("Open", "打开"),
             ("Save", "保存"),

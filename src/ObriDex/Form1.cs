@@ -106,7 +106,7 @@ layerMenu.Items.Add("Send to Back",null,(s,e2)=>SendLayerToBack());
 layerMenu.Items.Add(new ToolStripSeparator());
 layerMenu.Items.Add("Align Left",null,(s,e2)=>AlignLayerLeft()); layerMenu.Items.Add("Align Center",null,(s,e2)=>AlignLayerCenter()); layerMenu.Items.Add("Align Right",null,(s,e2)=>AlignLayerRight());
 preview.ContextMenuStrip=layerMenu;
-preview.MouseDown+=PreviewMouseDown;preview.MouseMove+=PreviewMouseMove;preview.MouseUp+=(s,e2)=>{draggingLayer=false;resizingLayer=false;return;};
+preview.MouseDown+=PreviewMouseDown;preview.MouseMove+=PreviewMouseMove;preview.MouseUp+=(s,e2)=>{if(draggingLayer||resizingLayer){InvalidateCurrentFrame();UpdatePreviewImage();}draggingLayer=false;resizingLayer=false;return;};
 // Key handling (once: a language change runs BuildWorkspace again)
 if(!KeyPreview){KeyPreview=true;KeyDown+=(s,e2)=>{if(e2.Control&&e2.KeyCode==Keys.Z){UndoAnimation();e2.Handled=true;}return;};}
 previewHeader=new Panel{Visible=false};previewHost=new Panel{Dock=DockStyle.Fill,BackColor=Color.FromArgb(20,23,29)};previewTitle.AutoSize=false;previewTitle.Height=20;previewTitle.TextAlign=ContentAlignment.MiddleRight;previewHost.Controls.Add(preview);previewHost.Controls.Add(previewTitle);previewTitle.BringToFront();

@@ -28,6 +28,8 @@ public class EditingTests
             preview.Mouse("Up", s, 60, 20);
             Assert.Equal(50, layer.X, 0);
             Assert.Equal(15, layer.Y, 0);
+            Assert.Equal(Color.Red.ToArgb(), form.PreviewPixel(80, 25).ToArgb());
+            Assert.Equal(form.CurrentFrame().Get<Bitmap>("BaseImage").GetPixel(30, 20).ToArgb(), form.PreviewPixel(30, 20).ToArgb());
 
             preview.Mouse("Down", s, 90, 35);
             preview.Mouse("Move", s, 130, 40);
